@@ -3,7 +3,6 @@ using Talvomex.Data.DataApi.BLLHandle;
 using Talvomex.Data.GlobalCache;
 using Talvomex.Infrastructure.Common;
 using Talvomex.Infrastructure.GlobalDefines;
-using Talvomex.KLine;
 using Talvomex.Log.Log4net;
 using Talvomex.Model.Unit;
 using Talvomex.Model.Unit.sys_ClassLib;
@@ -62,7 +61,12 @@ namespace Talvomex.ViewModels
             set { isShowBroadcastWindow = value; OnPropertyChanged("IsShowBroadcastWindow"); }
         }
 
-        public RoomInfoViewModel SelectedItem { get; set; }
+        // One selection: the top bar's, which its room box and HomeWindow's list both set.
+        public RoomInfoViewModel SelectedItem
+        {
+            get { return ((TopbarViewModel)TopbarWindow.DataContext).SelectedItem; }
+            set { ((TopbarViewModel)TopbarWindow.DataContext).SelectedItem = value; }
+        }
 
         public ViewType CurrentViewType { get; set; }
 
@@ -195,6 +199,9 @@ namespace Talvomex.ViewModels
                     TopbarWindow.RoomInfoArea.Visibility = Visibility.Collapsed;
                     break;
                 #endregion
+                case ViewType.MarketWindow:
+                    RaiseShowStockListViewEvent();
+                    break;
                 #region 进入直播间处理
                 case ViewType.BroadcastWindow:
                     #region 进入直播间处理
@@ -267,6 +274,9 @@ namespace Talvomex.ViewModels
         {
             switch (this.CurrentViewType)
             {
+                case ViewType.MarketWindow:
+                    RemoveHideStockListViewEvent();
+                    break;
                 #region 离开直播间
                 case ViewType.BroadcastWindow:
                     {

@@ -13,6 +13,7 @@ using Talvomex.Model.Unit.sys_ClassLib;
 using Talvomex.Modules.User;
 using Talvomex.Controls;
 using Talvomex.Data.DataApi;
+using BLLHandle = Talvomex.Data.DataApi.BLLHandle;
 using Talvomex.Log.Log4net;
 
 namespace Talvomex.ViewModels

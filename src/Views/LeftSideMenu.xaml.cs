@@ -3,20 +3,13 @@ using System.Windows;
 using System.Windows.Controls;
 using Talvomex.Controls;
 using Talvomex.Controls.Buttons;
-using Talvomex.Controls.MbServiceControl;
 using Talvomex.Controls.WaitingWindow;
-using Talvomex.Infrastructure.Api;
 using Talvomex.Infrastructure.EventArg;
 using Talvomex.Infrastructure.GlobalDefines;
-using Talvomex.Infrastructure.Msg.Response;
 using Talvomex.Models;
 using Talvomex.Modules.Boardcast;
-using Talvomex.Modules.MarketInfos.Models;
-using Talvomex.Modules.Message.Models;
 using Talvomex.Modules.User;
-using Talvomex.Modules.User.Model;
 using Talvomex.ViewModels;
-using Log4NetLib;
 
 namespace Talvomex.Views
 {
@@ -169,7 +162,7 @@ namespace Talvomex.Views
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
-                if (HomeViewModel.LoadingView(ViewType.Room, genericEventArgs.Data)) 
+                if (HomeViewModel.LoadingView(HomeViewModel.TopbarWindow.IsHDBroadcast ? ViewType.VideoRoom : ViewType.Room, genericEventArgs.Data))
                 {
                     SwitchToButton(MarketButton);
                 }
@@ -215,10 +208,16 @@ namespace Talvomex.Views
         {
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             HomeViewModel = shellViewModel;
+            // Only the Shell's own menu loads the entered room, not the one in NavigationMenuWindow.
+            if (Window.GetWindow(this) is Shell)
+            {
+                BroadcastInfo.GetInstance.RequestEnterRoomHandler += OnRequestEnterRoom;
+            }
         }
 
         private void LeftSideMenu_OnUnloaded(object sender, RoutedEventArgs e)
         {
+            BroadcastInfo.GetInstance.RequestEnterRoomHandler -= OnRequestEnterRoom;
         }
 
         #endregion

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using Talvomex.Common;
 using Talvomex.Controls;
 using Talvomex.Data.DataApi.BLLHandle;
 using Talvomex.Infrastructure.Common;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using Talvomex.Controls.Options;
 using Talvomex.Controls.WaitingWindow;
 using Talvomex.Data.AsyncTcpCommunicate;
 using Talvomex.Data.GlobalCache;
@@ -11,7 +10,6 @@ using Talvomex.Model.Unit;
 using Talvomex.Modules.ChatRoom;
 using Talvomex.Modules.KLine;
 using Talvomex.Modules.MarketInfos;
-using Talvomex.Modules.Options;
 using Talvomex.ViewModels;
 
 namespace Talvomex.Views

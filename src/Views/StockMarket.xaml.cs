@@ -9,7 +9,6 @@ using Talvomex.Controls;
 using Talvomex.Data;
 using Talvomex.Infrastructure.EventArg;
 using Talvomex.Infrastructure.GlobalDefines;
-using Talvomex.Infrastructure.GlobalResources;
 using Talvomex.Model.Unit;
 using Talvomex.Modules.MarketInfos;
 using Talvomex.ViewModels;

@@ -16,11 +16,9 @@ namespace Talvomex.Views
     using Talvomex.Modules.Authentication;
     using Talvomex.Modules.Boardcast;
     using Talvomex.Modules.Message;
-    using Talvomex.Modules.Message.EventArg;
     using Talvomex.Modules.Message.Views;
     using Talvomex.Modules.Update;
     using Talvomex.Modules.User;
-    using Talvomex.Modules.User.EventArg;
     using Talvomex.ViewModels;
     using System.Windows.Media.Imaging;
     using System.Drawing;
@@ -655,16 +653,20 @@ namespace Talvomex.Views
         /// </param>
         public void OnInviteAnalystInRoom(object sender, GenericEventArgs<InviteMeRoomInfo> e)
         {
-            var info = e.Data;
-            // InviteMeRoomList and NewInviteAmount move together here and in OnManageInvite. An
-            // already opened invite window gets the new entry pushed to it separately.
-            this.topbarViewModel.InviteMeRoomList.Add(info);
-            this.topbarViewModel.NewInviteAmount += 1;
-
-            if (this.inviteMeRoomsWindow != null)
+            // Comes on the TCP reader thread; the lists and windows belong to the UI thread.
+            this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                this.inviteMeRoomsWindow.AddNewInviteToList(info);
-            }
+                var info = e.Data;
+                // InviteMeRoomList and NewInviteAmount move together here and in OnManageInvite. An
+                // already opened invite window gets the new entry pushed to it separately.
+                this.topbarViewModel.InviteMeRoomList.Add(info);
+                this.topbarViewModel.NewInviteAmount += 1;
+
+                if (this.inviteMeRoomsWindow != null)
+                {
+                    this.inviteMeRoomsWindow.AddNewInviteToList(info);
+                }
+            }));
         }
 
         /// <summary>
@@ -700,57 +702,62 @@ namespace Talvomex.Views
         /// </param>
         public void OnKickAnalystInRoom(object sender, GenericEventArgs<InviteLecturerInfo> e)
         {
-            // 1.移除'我管理的直播间'下拉框选项
-            var info = e.Data;
-            var roomInfoViewModel = this.topbarViewModel.RoomInfoList.FirstOrDefault(r => r.LiveRoomInfo.RoomId == info.RoomId);
-            if (roomInfoViewModel != null)
+            // Comes on the TCP reader thread; the lists and windows belong to the UI thread.
+            this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                // The flag is cleared before the room leaves RoomInfoList. It is set back to true
-                // only once the switch to another room has been requested further down.
-                this.needRaiseChangeRoomEvent = false;
-                this.topbarViewModel.RoomInfoList.Remove(roomInfoViewModel);
-            }
-
-            // 2.如果目标房间是被邀请用户的当前所在直播间，系统将自动切换到被邀请人自己的直播间
-            if (ActiveRoomInfo.GetInstance.ActiveRoom != null && ActiveRoomInfo.GetInstance.ActiveRoom.RoomId == info.RoomId)
-            {
-                MessageBoxResult result = MessageBoxEx.Show("您在当前直播间的讲师身份已经被移除，系统正在切换到您自己的房间。", "直播助手", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK);
-                // The box offers only OK, so the switch runs unless the dialog returns some other
-                // result.
-                if (result == MessageBoxResult.OK)
+                // 1.移除'我管理的直播间'下拉框选项
+                var info = e.Data;
+                var roomInfoViewModel = this.topbarViewModel.RoomInfoList.FirstOrDefault(r => r.LiveRoomInfo.RoomId == info.RoomId);
+                if (roomInfoViewModel != null)
                 {
-                    var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
-                    // Any state other than None disposes the control window before switching, not
-                    // just the playing states. The window type disposed depends on IsHDBroadcast.
-                    if (state != BroadcastState.None)
-                    {
-                        if (!this.IsHDBroadcast)
-                        {
-                            var broadcastWin = this.CurrentBroadcastWindow as BroadcastWindow;
-                            if (broadcastWin != null && broadcastWin.BroadcastControlWindow != null)
-                            {
-                                broadcastWin.BroadcastControlWindow.Dispose();
-                            }
-                        }
-                        else
-                        {
-                            var broadcastWin = this.CurrentBroadcastWindow as HDBroadcastWindow;
-                            if (broadcastWin != null && broadcastWin.HdBroadcastControlWindow != null)
-                            {
-                                broadcastWin.HdBroadcastControlWindow.Dispose();
-                            }
-                        }
-                    }
-
-                    Controls.WaitingWindow.WaitingWindow.ShowWindow(Application.Current.MainWindow, true, "正在切换直播间...", true);
-
+                    // The flag is cleared while the room leaves RoomInfoList, so the selection moving
+                    // to the user's own room requests no switch; the switch is requested further down.
+                    this.needRaiseChangeRoomEvent = false;
+                    this.topbarViewModel.RoomInfoList.Remove(roomInfoViewModel);
                     this.needRaiseChangeRoomEvent = true;
-                    // Passing null goes with the message above about switching to the user's own
-                    // room. The waiting window is shown before the request so it is already up
-                    // while the room changes.
-                    BroadcastInfo.GetInstance.RequestEnterRoom(null);
                 }
-            }
+
+                // 2.如果目标房间是被邀请用户的当前所在直播间，系统将自动切换到被邀请人自己的直播间
+                if (ActiveRoomInfo.GetInstance.ActiveRoom != null && ActiveRoomInfo.GetInstance.ActiveRoom.RoomId == info.RoomId)
+                {
+                    MessageBoxResult result = MessageBoxEx.Show("您在当前直播间的讲师身份已经被移除，系统正在切换到您自己的房间。", "直播助手", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK);
+                    // The box offers only OK, so the switch runs unless the dialog returns some other
+                    // result.
+                    if (result == MessageBoxResult.OK)
+                    {
+                        var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
+                        // Any state other than None disposes the control window before switching, not
+                        // just the playing states. The window type disposed depends on IsHDBroadcast.
+                        if (state != BroadcastState.None)
+                        {
+                            if (!this.IsHDBroadcast)
+                            {
+                                var broadcastWin = this.CurrentBroadcastWindow as BroadcastWindow;
+                                if (broadcastWin != null && broadcastWin.BroadcastControlWindow != null)
+                                {
+                                    broadcastWin.BroadcastControlWindow.Dispose();
+                                }
+                            }
+                            else
+                            {
+                                var broadcastWin = this.CurrentBroadcastWindow as HDBroadcastWindow;
+                                if (broadcastWin != null && broadcastWin.HdBroadcastControlWindow != null)
+                                {
+                                    broadcastWin.HdBroadcastControlWindow.Dispose();
+                                }
+                            }
+                        }
+
+                        Controls.WaitingWindow.WaitingWindow.ShowWindow(Application.Current.MainWindow, true, "正在切换直播间...", true);
+
+                        this.needRaiseChangeRoomEvent = true;
+                        // Passing null goes with the message above about switching to the user's own
+                        // room. The waiting window is shown before the request so it is already up
+                        // while the room changes.
+                        BroadcastInfo.GetInstance.RequestEnterRoom(null);
+                    }
+                }
+            }));
         }
 
         /// <summary>
@@ -767,6 +774,12 @@ namespace Talvomex.Views
             var comboBox = (ComboBox)sender;
             var viewModel = (RoomInfoViewModel)comboBox.SelectedItem;
             BroadcastState state = BroadcastInfo.GetInstance.CurrentBroadcastState;
+            // Only a choice made in a room switches rooms; a room leaving the list, or the selection
+            // made in HomeWindow's list, does not.
+            if (!this.needRaiseChangeRoomEvent || this.CurrentBroadcastWindow == null || viewModel == null)
+            {
+                return;
+            }
 
             if (state != BroadcastState.None)
             {
@@ -779,6 +792,7 @@ namespace Talvomex.Views
                     if (result != MessageBoxResult.OK)
                     {
                         this.needRaiseChangeRoomEvent = false;
+                        comboBox.SelectedItem = e.RemovedItems.Count > 0 ? e.RemovedItems[0] : null;
                         this.needRaiseChangeRoomEvent = true;
                         return;
                     }
@@ -803,6 +817,8 @@ namespace Talvomex.Views
                     }
                 }
             }
+
+            BroadcastInfo.GetInstance.RequestEnterRoom(viewModel.LiveRoomInfo, this.IsHDBroadcast);
         }
 
         /// <summary>

@@ -12,9 +12,7 @@ using Talvomex.Data.GlobalCache;
 using Talvomex.Infrastructure.Common;
 using Talvomex.Infrastructure.EventArg;
 using Talvomex.Infrastructure.GlobalDefines;
-using Talvomex.KLine;
 using Talvomex.Model.Unit;
-using Talvomex.Model.Unit.BroadcastRoom;
 using Talvomex.Modules.MarketInfos;
 using Talvomex.Views;
 

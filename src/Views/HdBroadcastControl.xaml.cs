@@ -10,7 +10,6 @@ using Talvomex.Infrastructure.Common;
 using Talvomex.Infrastructure.EventArg;
 using Talvomex.Infrastructure.GlobalDefines;
 using Talvomex.Log.Log4net;
-using Talvomex.Log.Model;
 using Talvomex.Model.Unit;
 using Talvomex.Modules.Boardcast;
 using Talvomex.Modules.Graph;

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using Talvomex.Data.DataApi;
+using Talvomex.Infrastructure.GlobalDefines;
+
+namespace Talvomex.Infrastructure.Common
+{
+    public static class GlobalInit
+    {
+        /// <summary>
+        /// Fills GlobalData.ServerList with the backend's servers ("host:port" by ServerType name).
+        /// </summary>
+        public static void GetServers()
+        {
+            var servers = HttpApi.Get<Dictionary<string, string>>("servers");
+            lock (GlobalData.ServerList)
+            {
+                GlobalData.ServerList.Clear();
+                foreach (var server in servers)
+                {
+                    ServerType type;
+                    if (Enum.TryParse(server.Key, out type))
+                    {
+                        GlobalData.ServerList[type] = server.Value;
+                    }
+                }
+            }
+        }
+    }
+}
