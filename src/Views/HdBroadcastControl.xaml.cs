@@ -234,12 +234,12 @@ namespace Talvomex.Views
                             var res = StartHear();
                             if (res)
                             {
-                                Dispatcher.BeginInvoke(new Action(() => (PlayButton.ToolTip = "正在直播中…")));
+                                Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "正在直播中…"));
                                 OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.Hear));
                             }
                             else
                             {
-                                Dispatcher.BeginInvoke(new Action(() => (PlayButton.ToolTip = "音频初始化失败，无法接收直播数据")));
+                                Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "音频初始化失败，无法接收直播数据"));
                             }
                         }
                         break;
@@ -251,12 +251,12 @@ namespace Talvomex.Views
                         if (isMe) //如果是自己操作的
                         {
                             StopAudio(true);
-                            Dispatcher.BeginInvoke(new Action(() => (PlayButton.ToolTip = "开始直播")));
+                            Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "开始直播"));
                         }
                         else //如果不是自己操作的
                         {
                             StopHear();
-                            Dispatcher.BeginInvoke(new Action(() => (PlayButton.ToolTip = "等待开始直播")));
+                            Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "等待开始直播"));
                         }
                         break;
                     case OperateBroadcastType.OperateEndResponse:
@@ -366,7 +366,7 @@ namespace Talvomex.Views
                             }
                             else
                             {
-                                Dispatcher.BeginInvoke(new Action(() => (PlayButton.ToolTip = "音频初始化失败，无法接收直播数据")));
+                                Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "音频初始化失败，无法接收直播数据"));
                             }
                         }
                         else //普通直播模式
@@ -431,7 +431,7 @@ namespace Talvomex.Views
             if (ActiveRoomInfo.GetInstance.ActiveRoom.RoomId != e.Data.RoomId)
                 return;
             // The server's time string is shown as is.
-            Dispatcher.BeginInvoke(new Action(() => (PlayTimeTextBlock.Text = e.Data.Time)));
+            Dispatcher.BeginInvoke(new Action(() => PlayTimeTextBlock.Text = e.Data.Time));
         }
 
 

@@ -10,6 +10,7 @@ using Talvomex.Model.Unit;
 using Talvomex.Modules.ChatRoom;
 using Talvomex.Modules.KLine;
 using Talvomex.Modules.MarketInfos;
+using Talvomex.Modules.MarketInfos.ViewModels;
 using Talvomex.ViewModels;
 
 namespace Talvomex.Views

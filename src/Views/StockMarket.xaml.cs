@@ -11,6 +11,7 @@ using Talvomex.Infrastructure.EventArg;
 using Talvomex.Infrastructure.GlobalDefines;
 using Talvomex.Model.Unit;
 using Talvomex.Modules.MarketInfos;
+using Talvomex.Modules.MarketInfos.ViewModels;
 using Talvomex.ViewModels;
 
 namespace Talvomex.Views
