@@ -653,20 +653,22 @@ namespace Talvomex.Views
         /// </param>
         public void OnInviteAnalystInRoom(object sender, GenericEventArgs<InviteMeRoomInfo> e)
         {
-            // Comes on the TCP reader thread; the lists and windows belong to the UI thread.
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            // Raised on the TCP reader thread; the lists and windows belong to the UI thread.
+            if (!this.Dispatcher.CheckAccess())
             {
-                var info = e.Data;
-                // InviteMeRoomList and NewInviteAmount move together here and in OnManageInvite. An
-                // already opened invite window gets the new entry pushed to it separately.
-                this.topbarViewModel.InviteMeRoomList.Add(info);
-                this.topbarViewModel.NewInviteAmount += 1;
+                this.Dispatcher.BeginInvoke(new Action(() => OnInviteAnalystInRoom(sender, e)));
+                return;
+            }
+            var info = e.Data;
+            // InviteMeRoomList and NewInviteAmount move together here and in OnManageInvite. An
+            // already opened invite window gets the new entry pushed to it separately.
+            this.topbarViewModel.InviteMeRoomList.Add(info);
+            this.topbarViewModel.NewInviteAmount += 1;
 
-                if (this.inviteMeRoomsWindow != null)
-                {
-                    this.inviteMeRoomsWindow.AddNewInviteToList(info);
-                }
-            }));
+            if (this.inviteMeRoomsWindow != null)
+            {
+                this.inviteMeRoomsWindow.AddNewInviteToList(info);
+            }
         }
 
         /// <summary>
@@ -702,62 +704,64 @@ namespace Talvomex.Views
         /// </param>
         public void OnKickAnalystInRoom(object sender, GenericEventArgs<InviteLecturerInfo> e)
         {
-            // Comes on the TCP reader thread; the lists and windows belong to the UI thread.
-            this.Dispatcher.BeginInvoke(new Action(() =>
+            // Raised on the TCP reader thread; the lists and windows belong to the UI thread.
+            if (!this.Dispatcher.CheckAccess())
             {
-                // 1.移除'我管理的直播间'下拉框选项
-                var info = e.Data;
-                var roomInfoViewModel = this.topbarViewModel.RoomInfoList.FirstOrDefault(r => r.LiveRoomInfo.RoomId == info.RoomId);
-                if (roomInfoViewModel != null)
-                {
-                    // The flag is cleared while the room leaves RoomInfoList, so the selection moving
-                    // to the user's own room requests no switch; the switch is requested further down.
-                    this.needRaiseChangeRoomEvent = false;
-                    this.topbarViewModel.RoomInfoList.Remove(roomInfoViewModel);
-                    this.needRaiseChangeRoomEvent = true;
-                }
+                this.Dispatcher.BeginInvoke(new Action(() => OnKickAnalystInRoom(sender, e)));
+                return;
+            }
+            // 1.移除'我管理的直播间'下拉框选项
+            var info = e.Data;
+            var roomInfoViewModel = this.topbarViewModel.RoomInfoList.FirstOrDefault(r => r.LiveRoomInfo.RoomId == info.RoomId);
+            if (roomInfoViewModel != null)
+            {
+                // The flag is cleared while the room leaves RoomInfoList, so the selection moving
+                // away from it requests no switch; the switch is requested further down.
+                this.needRaiseChangeRoomEvent = false;
+                this.topbarViewModel.RoomInfoList.Remove(roomInfoViewModel);
+                this.needRaiseChangeRoomEvent = true;
+            }
 
-                // 2.如果目标房间是被邀请用户的当前所在直播间，系统将自动切换到被邀请人自己的直播间
-                if (ActiveRoomInfo.GetInstance.ActiveRoom != null && ActiveRoomInfo.GetInstance.ActiveRoom.RoomId == info.RoomId)
+            // 2.如果目标房间是被邀请用户的当前所在直播间，系统将自动切换到被邀请人自己的直播间
+            if (ActiveRoomInfo.GetInstance.ActiveRoom != null && ActiveRoomInfo.GetInstance.ActiveRoom.RoomId == info.RoomId)
+            {
+                MessageBoxResult result = MessageBoxEx.Show("您在当前直播间的讲师身份已经被移除，系统正在切换到您自己的房间。", "直播助手", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK);
+                // The box offers only OK, so the switch runs unless the dialog returns some other
+                // result.
+                if (result == MessageBoxResult.OK)
                 {
-                    MessageBoxResult result = MessageBoxEx.Show("您在当前直播间的讲师身份已经被移除，系统正在切换到您自己的房间。", "直播助手", MessageBoxButton.OK, MessageBoxImage.Exclamation, MessageBoxResult.OK);
-                    // The box offers only OK, so the switch runs unless the dialog returns some other
-                    // result.
-                    if (result == MessageBoxResult.OK)
+                    var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
+                    // Any state other than None disposes the control window before switching, not
+                    // just the playing states. The window type disposed depends on IsHDBroadcast.
+                    if (state != BroadcastState.None)
                     {
-                        var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
-                        // Any state other than None disposes the control window before switching, not
-                        // just the playing states. The window type disposed depends on IsHDBroadcast.
-                        if (state != BroadcastState.None)
+                        if (!this.IsHDBroadcast)
                         {
-                            if (!this.IsHDBroadcast)
+                            var broadcastWin = this.CurrentBroadcastWindow as BroadcastWindow;
+                            if (broadcastWin != null && broadcastWin.BroadcastControlWindow != null)
                             {
-                                var broadcastWin = this.CurrentBroadcastWindow as BroadcastWindow;
-                                if (broadcastWin != null && broadcastWin.BroadcastControlWindow != null)
-                                {
-                                    broadcastWin.BroadcastControlWindow.Dispose();
-                                }
-                            }
-                            else
-                            {
-                                var broadcastWin = this.CurrentBroadcastWindow as HDBroadcastWindow;
-                                if (broadcastWin != null && broadcastWin.HdBroadcastControlWindow != null)
-                                {
-                                    broadcastWin.HdBroadcastControlWindow.Dispose();
-                                }
+                                broadcastWin.BroadcastControlWindow.Dispose();
                             }
                         }
-
-                        Controls.WaitingWindow.WaitingWindow.ShowWindow(Application.Current.MainWindow, true, "正在切换直播间...", true);
-
-                        this.needRaiseChangeRoomEvent = true;
-                        // Passing null goes with the message above about switching to the user's own
-                        // room. The waiting window is shown before the request so it is already up
-                        // while the room changes.
-                        BroadcastInfo.GetInstance.RequestEnterRoom(null);
+                        else
+                        {
+                            var broadcastWin = this.CurrentBroadcastWindow as HDBroadcastWindow;
+                            if (broadcastWin != null && broadcastWin.HdBroadcastControlWindow != null)
+                            {
+                                broadcastWin.HdBroadcastControlWindow.Dispose();
+                            }
+                        }
                     }
+
+                    Controls.WaitingWindow.WaitingWindow.ShowWindow(Application.Current.MainWindow, true, "正在切换直播间...", true);
+
+                    this.needRaiseChangeRoomEvent = true;
+                    // Passing null goes with the message above about switching to the user's own
+                    // room. The waiting window is shown before the request so it is already up
+                    // while the room changes.
+                    BroadcastInfo.GetInstance.RequestEnterRoom(null);
                 }
-            }));
+            }
         }
 
         /// <summary>
