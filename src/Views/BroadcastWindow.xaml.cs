@@ -1,6 +1,7 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using Talvomex.Controls.WaitingWindow;
 using Talvomex.Data.AsyncTcpCommunicate;
 using Talvomex.Data.GlobalCache;
 using Talvomex.Infrastructure.EventArg;
@@ -48,6 +49,8 @@ namespace Talvomex.Views
             this.AttachEvent();
             this.ResetRoomInfo();
             this.OnNoticeStock(this, new GenericEventArgs<string, KLinePeriod>(StockKindInfo.GetDefaultKindCode(), 0));
+            // Closes the waiting window that was opened before entering the room.
+            WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Close, string.Empty));
         }
 
         /// <summary>

@@ -138,9 +138,9 @@ namespace Talvomex.Views
                 return;
             }
 
-            // Already inside a room: the room view is shown again without entering the room a
-            // second time.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast)
+            // Already inside a room whose view is kept: the room view is shown again without
+            // entering the room a second time. A view dropped on leaving enters the room again.
+            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast))
             {
                 if (HomeViewModel.LoadingView(ViewType.Room))
                 {
@@ -162,6 +162,9 @@ namespace Talvomex.Views
         {
             Dispatcher.BeginInvoke((Action)(() =>
             {
+                // The HD room opens only for a room whose trial is on (ApplyStatus 1 or 3), as HomeWindow checks.
+                var room = ActiveRoomInfo.GetInstance.ActiveRoom;
+                HomeViewModel.TopbarWindow.IsHDBroadcast = HomeViewModel.TopbarWindow.IsHDBroadcast && room != null && (room.ApplyStatus == 1 || room.ApplyStatus == 3);
                 if (HomeViewModel.LoadingView(HomeViewModel.TopbarWindow.IsHDBroadcast ? ViewType.VideoRoom : ViewType.Room, genericEventArgs.Data))
                 {
                     SwitchToButton(MarketButton);
@@ -255,8 +258,8 @@ namespace Talvomex.Views
                 return;
             }
 
-            // Already inside a room: the HD room view is loaded without entering again.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast)
+            // Already inside a room whose view is kept: the HD room view is loaded without entering again.
+            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast))
             {
                 if (HomeViewModel.LoadingView(ViewType.VideoRoom))
                 {

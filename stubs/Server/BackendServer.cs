@@ -58,6 +58,17 @@ namespace Talvomex.Server
             }
         }
 
+        /// <summary>
+        /// Sets a room's HD trial status: the company's decision, so only a test calls this; no request or seed does.
+        /// </summary>
+        public void SetApplyStatus(int roomId, int status)
+        {
+            lock (gate)
+            {
+                seed.Rooms.First(x => x.RoomId == roomId).ApplyStatus = status;
+            }
+        }
+
         private class Refusal : Exception
         {
             public Refusal(string message) : base(message)
@@ -71,12 +82,26 @@ namespace Talvomex.Server
             {
                 lock (gate)
                 {
-                    if (!files.TryGetValue(r.Path.Substring(6), out var bytes))
+                    var key = r.Path.Substring(6);
+                    if (!files.TryGetValue(key, out var bytes))
                     {
                         return new HttpReply { Status = 404 };
                     }
-                    var type = r.Path.EndsWith(".jpg") ? "image/jpeg" : "video/x-motion-jpeg";
-                    return new HttpReply { ContentType = type, Body = bytes };
+                    if (key.EndsWith(".jpg"))
+                    {
+                        return new HttpReply { ContentType = "image/jpeg", Body = bytes };
+                    }
+                    // A recording: its page, or one of its frames.
+                    var frames = MicroPlayer.Frames(bytes);
+                    if (!r.Query.TryGetValue("frame", out var n))
+                    {
+                        return new HttpReply { ContentType = "text/html; charset=utf-8", Body = MicroPlayer.Page(key, frames.Count) };
+                    }
+                    if (!int.TryParse(n, out var i) || i < 0 || i >= frames.Count)
+                    {
+                        return new HttpReply { Status = 404 };
+                    }
+                    return new HttpReply { ContentType = "image/jpeg", Body = bytes.AsSpan(frames[i].Start, frames[i].Length).ToArray() };
                 }
             }
             var node = r.Body.Length > 0 && r.Path != "micro/upload"
@@ -484,7 +509,7 @@ namespace Talvomex.Server
                     quotes.Add(new
                     {
                         stock.Code, stock.Name, MarketType = market.MarketId, TheLastPrice = Math.Round(today.Last().Close, 2),
-                        OpeningPrice = Math.Round(today[0].Open, 2), ClosedPrice = Math.Round(today[0].Open, 2),
+                        OpeningPrice = Math.Round(today[0].Open, 2), ClosedPrice = Math.Round(feed.DayClose(stock.Code, dayStart / 1440 - 1), 2),
                         MaxPrice = Math.Round(today.Max(x => x.High), 2), MinPrice = Math.Round(today.Min(x => x.Low), 2), ChangeTime = DateTime.Now
                     });
                 }

@@ -89,7 +89,7 @@ namespace Talvomex.Server
         }
 
         // Close of the last minute of day d (the start price before day 0).
-        private double DayClose(string code, long d)
+        public double DayClose(string code, long d)
         {
             lock (gate)
             {

@@ -32,7 +32,8 @@ namespace Talvomex.Server
         public string Notice = "";
         public bool HasPassword;
         public string Password = "";
-        // HD trial: 0 may apply; only a test's call on the server changes it.
+        // HD trial: 0 may apply; not read from seed.json, only a test's call on the server changes it.
+        [System.Text.Json.Serialization.JsonIgnore]
         public int ApplyStatus;
         public int Frequency = 3000;
         public List<ChatLine> Chat = new List<ChatLine>();

@@ -235,6 +235,12 @@ namespace Talvomex.Server
                 PlayControl(room, new[] { s }, 1, "其他讲师正在直播。", 0, s.UserId);
                 return;
             }
+            // An HD start (mode 2) needs the room's HD trial (ApplyStatus 1 or 3).
+            if (active == 1 && mode == 2 && room.ApplyStatus != 1 && room.ApplyStatus != 3)
+            {
+                PlayControl(room, new[] { s }, 1, "当前房间没有超清直播权限。", 0, s.UserId);
+                return;
+            }
             if (active == 1)
             {
                 room.CurrLecturer = s.UserId;

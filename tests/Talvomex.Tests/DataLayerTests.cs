@@ -14,6 +14,7 @@ using Talvomex.Infrastructure.GlobalDefines;
 using Talvomex.Model.Unit;
 using Talvomex.Modules.Authentication;
 using Talvomex.Modules.Boardcast;
+using Talvomex.Modules.Message;
 using Talvomex.Modules.User;
 using Xunit;
 using static Talvomex.Tests.BackendFixture;
@@ -43,7 +44,27 @@ namespace Talvomex.Tests
         }
 
         [Fact]
-        public void RegisterTakesOnlyTheIssuedCode()
+        public void WithTheBackendUnreachableTheLoginFailsAndNothingElseThrows()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var closed = "http://localhost:" + ((System.Net.IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var url = CommCli.ApiUrl;
+            CommCli.ApiUrl = closed;
+            try
+            {
+                GlobalInit.GetServers();
+                Assert.ThrowsAny<Exception>(() => new Authentication(2).Login(Analyst1, "analyst1"));
+            }
+            finally
+            {
+                CommCli.ApiUrl = url;
+            }
+        }
+
+        [Fact]
+        public void RegisterAndPasswordResetTakeOnlyTheIssuedCode()
         {
             var authentication = new Authentication(2);
             authentication.Register("13900000009", "", "");
@@ -54,6 +75,33 @@ namespace Talvomex.Tests
             authentication.Login("13900000009", "secret");
             Assert.Equal("13900000009", AuthenticationUser.GetInstance.User.NickName);
             Assert.ThrowsAny<Exception>(() => authentication.Register("13900000009", "", ""));
+
+            authentication.ResetPassword("13900000009", "", "");
+            code = backend.Server.SmsCode("13900000009");
+            Assert.ThrowsAny<Exception>(() => authentication.ResetPassword("13900000009", "changed", "x" + code));
+            authentication.ResetPassword("13900000009", "changed", code);
+            Assert.ThrowsAny<Exception>(() => authentication.Login("13900000009", "secret"));
+            authentication.Login("13900000009", "changed");
+            Assert.ThrowsAny<Exception>(() => authentication.ResetPassword("13900000008", "", ""));
+        }
+
+        [Fact]
+        public void TheUnreadCountComesFromLoginPushesAndReading()
+        {
+            backend.Login(Analyst1);
+            var unread = MessageRepesitory.GetInstance.UnreadAmount;
+            var messages = MessageRepesitory.GetInstance.GetMessages();
+            Assert.NotEqual(0, unread);
+            Assert.Equal(messages.Count(m => !m.IsRead), unread);
+            Assert.Equal(0, MessageRepesitory.GetInstance.UnreadAmount);
+
+            // An invitation also sends the invited analyst a message, pushed while they are logged in.
+            backend.Other(Analyst2);
+            BroadcastRoomApiWrapper.ManageAnalystInRoom(ManageAnalystType.DeleteAnalyst, "[2]", 4);
+            var raised = Next<GenericEventArgs<int>>(h => MessageRepesitory.GetInstance.ChangeUnreadMessageAmountHandler += h,
+                h => MessageRepesitory.GetInstance.ChangeUnreadMessageAmountHandler -= h,
+                () => BroadcastRoomApiWrapper.ManageAnalystInRoom(ManageAnalystType.InviteAnalyst, "[2]", 4)).Data;
+            Assert.Equal(1, raised);
         }
 
         [Fact]
@@ -116,7 +164,7 @@ namespace Talvomex.Tests
         }
 
         [Fact]
-        public void AnInvitationReachesTheInvitedAnalyst()
+        public void AnInvitedAnalystIsInvitedAcceptsAndIsRemoved()
         {
             var invited = backend.Other(Analyst2);
             BroadcastRoomApiWrapper.ManageAnalystInRoom(ManageAnalystType.DeleteAnalyst, "[2]", 4);
@@ -126,6 +174,33 @@ namespace Talvomex.Tests
             Assert.Equal(1, invitation.InviterId);
             var query = new RequestQuerySpecialAnalyst { OwnerId = 1, PageIndex = 1, PageSize = 30 };
             Assert.Contains(BroadcastRoomApiWrapper.GetAllAnalystsInRoom(query), a => a.AnalystId == 2);
+
+            backend.Login(Analyst2);
+            Assert.Equal(1001, BroadcastRoomApi.AcceptInvitation(1001).RoomId);
+            Assert.Contains(BroadcastRoomApi.GetInvitedRooms(), r => r.RoomId == 1001);
+            backend.Login(Analyst1);
+            var removed = Next<GenericEventArgs<InviteLecturerInfo>>(h => invited.KickAnalystInRoomHandler += h,
+                h => invited.KickAnalystInRoomHandler -= h, () => BroadcastRoomApiWrapper.ManageAnalystInRoom(ManageAnalystType.DeleteAnalyst, "[2]", 4)).Data;
+            Assert.Equal(1001, removed.RoomId);
+            backend.Login(Analyst2);
+            Assert.DoesNotContain(BroadcastRoomApi.GetInvitedRooms(), r => r.RoomId == 1001);
+            Assert.ThrowsAny<Exception>(() => BroadcastRoomApi.AcceptInvitation(1001));
+        }
+
+        [Fact]
+        public void RoomSettingsReachMyRoomAndTheActiveRoom()
+        {
+            backend.Login(Analyst1);
+            Next<GenericEventArgs<RoomManager>>(h => BroadcastInfo.GetInstance.RequestEnterRoomHandler += h,
+                h => BroadcastInfo.GetInstance.RequestEnterRoomHandler -= h, () => BroadcastInfo.GetInstance.RequestEnterRoom(null));
+            var room = ActiveRoomInfo.GetInstance.ActiveRoom;
+            BroadcastRoomApi.SetRoom(new AnalystRoomSettingInfo { AnalystId = 1, LiveId = room.LiveId, Title = "复盘直播间", Notice = "今晚八点复盘。" });
+            Assert.Equal("复盘直播间", ActiveRoomInfo.GetInstance.MyRoom.Title);
+            Assert.Equal("今晚八点复盘。", ActiveRoomInfo.GetInstance.MyRoom.noticeCon);
+            Assert.Equal("复盘直播间", room.Title);
+            Assert.Equal("今晚八点复盘。", room.NoticeContent);
+            // Only the owner sets a room.
+            Assert.ThrowsAny<Exception>(() => BroadcastRoomApi.SetRoom(new AnalystRoomSettingInfo { AnalystId = 1, LiveId = 502, Title = "x" }));
         }
 
         [Fact]
@@ -133,14 +208,27 @@ namespace Talvomex.Tests
         {
             backend.Login(Analyst1);
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            File.WriteAllBytes(Path.Combine(folder, "clip.avi"), new byte[] { 1, 2, 3 });
+            // Two JPEG frames one after another; the second has a stuffed 0xFF in its entropy-coded data.
+            var frames = new[]
+            {
+                new byte[] { 0xFF, 0xD8, 0xFF, 0xE0, 0x00, 0x03, 0x00, 0xFF, 0xDA, 0x00, 0x02, 0x01, 0x02, 0xFF, 0xD9 },
+                new byte[] { 0xFF, 0xD8, 0xFF, 0xDA, 0x00, 0x02, 0x03, 0xFF, 0x00, 0xFF, 0xD0, 0x04, 0xFF, 0xD9 }
+            };
+            File.WriteAllBytes(Path.Combine(folder, "clip.mjpeg"), frames[0].Concat(frames[1]).ToArray());
             File.WriteAllBytes(Path.Combine(folder, "clip.jpg"), new byte[] { 4, 5 });
 
-            var added = MacroBroadcastApi.AddMicroBroadcast(1, "早盘", Path.Combine(folder, "clip.avi"), Path.Combine(folder, "clip.jpg")).First(m => m.Title == "早盘");
+            var added = MacroBroadcastApi.AddMicroBroadcast(1, "早盘", Path.Combine(folder, "clip.mjpeg"), Path.Combine(folder, "clip.jpg")).First(m => m.Title == "早盘");
             Assert.Contains(MacroBroadcastApi.GetMicroBroadcasts(1), m => m.Id == added.Id);
             using (var client = new HttpClient())
             {
-                Assert.Equal(new byte[] { 1, 2, 3 }, await client.GetByteArrayAsync(CommCli.SysMicroVideo + added.VideoPath.Replace("/", "%2F") + "/"));
+                // MicrowaveWindow's address answers with a page that shows the frames cut from the recording.
+                var page = await client.GetStringAsync(CommCli.SysMicroVideo + added.VideoPath.Replace("/", "%2F") + "/");
+                var frame = CommCli.ApiUrl.TrimEnd('/') + "/video/" + Uri.EscapeDataString(added.VideoPath) + "?frame=";
+                Assert.Contains("/video/" + Uri.EscapeDataString(added.VideoPath) + "?frame=", page);
+                Assert.Equal(frames[0], await client.GetByteArrayAsync(frame + "0"));
+                Assert.Equal(frames[1], await client.GetByteArrayAsync(frame + "1"));
+                Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync(frame + "2")).StatusCode);
+                Assert.Equal(new byte[] { 4, 5 }, await client.GetByteArrayAsync(CommCli.SysMicroVideo + added.ImgPath));
             }
 
             var del = new DelMicroBroadcast { Id = added.Id };
@@ -167,14 +255,30 @@ namespace Talvomex.Tests
         }
 
         [Fact]
-        public void ATrialApplicationLeavesApplyStatusAsItWas()
+        public void AnHdStartNeedsATrialThatAnApplicationDoesNotGrant()
         {
             backend.Login(Analyst1);
-            var before = BroadcastRoomApi.GetMyRoom().ApplyStatus;
+            Assert.Equal(0, BroadcastRoomApi.GetMyRoom().ApplyStatus);
             Assert.False(string.IsNullOrEmpty(BroadcastRoomApi.ApplyForTrial(1001)));
-            Assert.Equal(before, BroadcastRoomApi.GetMyRoom().ApplyStatus);
+            Assert.Equal(0, BroadcastRoomApi.GetMyRoom().ApplyStatus);
             // Only the owner may apply.
             Assert.ThrowsAny<Exception>(() => BroadcastRoomApi.ApplyForTrial(1002));
+
+            Next<GenericEventArgs<RoomManager>>(h => BroadcastInfo.GetInstance.RequestEnterRoomHandler += h,
+                h => BroadcastInfo.GetInstance.RequestEnterRoomHandler -= h, () => BroadcastInfo.GetInstance.RequestEnterRoom(null));
+            Func<OperateBroadcastType, LiveSessionManagement> operate = type => Next<PlayControlDataEventArgs>(h => RequestData.GetInstance.PlayControlHandler += h,
+                h => RequestData.GetInstance.PlayControlHandler -= h, () => RequestData.GetInstance.OperateBroadcast(type, BroadcastMode.Hd)).OperateData;
+            Assert.Equal(1, operate(OperateBroadcastType.Start).Code);
+            backend.Server.SetApplyStatus(1001, 1);
+            try
+            {
+                Assert.Equal(0, operate(OperateBroadcastType.Start).Code);
+                Assert.Equal(0, operate(OperateBroadcastType.Stop).Code);
+            }
+            finally
+            {
+                backend.Server.SetApplyStatus(1001, 0);
+            }
         }
 
         [Fact]

@@ -34,6 +34,7 @@ namespace Talvomex.Modules.Graph
     public partial class CaptureWindow : Window
     {
         private readonly object grabLock = new object();
+        private int grabbing;
         private readonly CameraDevice camera = new CameraDevice();
         private Timer timer;
         private CaptureMode captureMode;
@@ -140,8 +141,9 @@ namespace Talvomex.Modules.Graph
 
         private void GrabFrame()
         {
-            // A grab still running makes the next tick skip.
-            if (!Monitor.TryEnter(grabLock))
+            // A grab still running makes the next tick skip. grabLock guards only the file, never the
+            // UI call below, so CloseVideo on the UI thread cannot wait on a grab that waits on the UI.
+            if (Interlocked.Exchange(ref grabbing, 1) == 1)
             {
                 return;
             }
@@ -160,14 +162,17 @@ namespace Talvomex.Modules.Graph
                     graphics.CopyFromScreen(area.Location, System.Drawing.Point.Empty, area.Size);
                 }
                 ShowCaptureImage?.Invoke(this, ref frame);
-                if (videoFile != null)
+                lock (grabLock)
                 {
-                    // The first frame is also the thumbnail.
-                    if (videoFile.Length == 0)
+                    if (videoFile != null)
                     {
-                        frame.Save(imageFilePath, ImageFormat.Jpeg);
+                        // The first frame is also the thumbnail.
+                        if (videoFile.Length == 0)
+                        {
+                            frame.Save(imageFilePath, ImageFormat.Jpeg);
+                        }
+                        frame.Save(videoFile, ImageFormat.Jpeg);
                     }
-                    frame.Save(videoFile, ImageFormat.Jpeg);
                 }
                 frame.Dispose();
             }
@@ -177,7 +182,7 @@ namespace Talvomex.Modules.Graph
             }
             finally
             {
-                Monitor.Exit(grabLock);
+                Interlocked.Exchange(ref grabbing, 0);
             }
         }
 

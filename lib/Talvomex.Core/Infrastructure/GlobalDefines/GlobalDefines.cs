@@ -47,6 +47,8 @@ namespace Talvomex.Infrastructure.GlobalDefines
         Unconnected = None,
         NotInBroadcast = None,
         结束直播 = None,
+        Stoped = None,
+        已结束 = None,
 
         // A room was entered, nothing on air.
         Enter = 1,
@@ -77,9 +79,7 @@ namespace Talvomex.Infrastructure.GlobalDefines
         暂停中 = Pause,
         暂停直播 = Pause,
 
-        Stoped = 6,
-        Stop = Stoped,
-        已结束 = Stoped
+        Stop = 6
     }
 
     /// <summary>
