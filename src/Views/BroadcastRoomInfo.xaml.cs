@@ -93,6 +93,7 @@ namespace Talvomex.Views
             KLineButton.IsSelected = true;
             CaptureWindowButton.IsSelected = false;
             _roomManager = roomManager;
+            RoomNoticeTextBlock.Text = GetRoomNotice();
             // Every Init starts on the K线 view.
             ShowBroadcastContent(BroadcastType.K线);
             // Invite and settings are shown only when the active room's InviterId is the current
@@ -615,6 +616,7 @@ namespace Talvomex.Views
         private void RoomNoticeButton_OnClick(object sender, RoutedEventArgs e)
         {
             RoomNoticeTextBox.Visibility = Visibility.Visible;
+            RoomNoticeTextBox.Text = GetRoomNotice();
             RoomNoticeTextBox.SelectAll();
             RoomNoticeTextBox.Focus();
         }
@@ -634,7 +636,7 @@ namespace Talvomex.Views
             var result = e.Data;
             if (result)//通知直播间标题，icon已经改变
             {
-                GetRoomNotice();
+                RoomNoticeTextBlock.Text = GetRoomNotice();
                 Shell shell = Application.Current.MainWindow as Shell;
                 if (shell != null)
                 {
@@ -701,6 +703,7 @@ namespace Talvomex.Views
                 {
                     BroadcastRoomApi.SetRoom(settingInfo);
                     RoomNoticeTextBox.Visibility = Visibility.Collapsed;
+                    RoomNoticeTextBlock.Text = GetRoomNotice();
                 }
                 catch (Exception)
                 {

@@ -97,6 +97,7 @@ namespace Talvomex.Views
             CaptureWindowButton.IsSelected = false;
 
             this.roomManager = roomManager;
+            RoomNoticeTextBlock.Text = GetRoomNotice();
             if (ActiveRoomInfo.GetInstance.ActiveRoom != null &&
                 ActiveRoomInfo.GetInstance.ActiveRoom.InviterId == AuthenticationUser.GetInstance.UserId)
             {
@@ -778,6 +779,7 @@ namespace Talvomex.Views
             bool result = e.Data;
             if (result)
             {
+                RoomNoticeTextBlock.Text = GetRoomNotice();
                 Shell shell = Application.Current.MainWindow as Shell;
                 if (shell != null)
                 {
