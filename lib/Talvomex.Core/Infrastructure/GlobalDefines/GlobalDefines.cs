@@ -41,7 +41,7 @@ namespace Talvomex.Infrastructure.GlobalDefines
     /// </summary>
     public enum BroadcastState
     {
-        // Not in a broadcast.
+        // Not in a broadcast; the text room's Stoped (已结束) is this idle state too.
         None = 0,
         Idle = None,
         Unconnected = None,
@@ -79,6 +79,7 @@ namespace Talvomex.Infrastructure.GlobalDefines
         暂停中 = Pause,
         暂停直播 = Pause,
 
+        // A value of its own: Topbar's PlayButton_Click lists None and Stop side by side.
         Stop = 6
     }
 
