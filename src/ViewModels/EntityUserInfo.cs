@@ -108,6 +108,7 @@ namespace Talvomex.ViewModels
             {
                 headimg = value;
                 OnPropertyChanged("Headimg");
+                OnPropertyChanged("HeadBitmapImage");
             }
         }
 
@@ -115,8 +116,7 @@ namespace Talvomex.ViewModels
         public BitmapImage HeadBitmapImage
         {
             // This is rebuilt on every read and fetches the image over HTTP each time. Setting
-            // Headimg notifies only "Headimg", so bindings to this property do not refresh by
-            // themselves.
+            // Headimg notifies this property too.
             get
             {
                 // A null or empty Headimg falls back to the image looked up by account number,

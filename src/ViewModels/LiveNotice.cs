@@ -152,8 +152,7 @@ namespace Talvomex.ViewModels
         /// <summary>
         /// StartTime goes through Time.UnixLongToDateTime and then a four-digit-year, 24-hour
         /// pattern. With no format provider, "/" becomes the current culture's date separator.
-        /// Setting StartTime notifies only "StartTime", so bindings to this string do not refresh
-        /// after a change.
+        /// Setting StartTime notifies this string too.
         /// </summary>
         public string StartTimeString
         {
@@ -172,6 +171,7 @@ namespace Talvomex.ViewModels
             {
                 _StartTime = value;
                 OnPropertyChanged("StartTime");
+                OnPropertyChanged("StartTimeString");
             }
         }
         //直播讲座标题		

@@ -125,6 +125,9 @@ namespace Talvomex.ViewModels
                 // rebuilt.
                 if (roomTemp != null && roomTemp.IsSwitchRoom)
                 {
+                    // Cleared as on the HD path, so a later load with the same RoomManager does
+                    // not reset the room again.
+                    roomTemp.IsSwitchRoom = false;
                     BroadcastWindow _broadcastWindow = BroadcastViewControl as BroadcastWindow;
                     if (_broadcastWindow != null)
                     {

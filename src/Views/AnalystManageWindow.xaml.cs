@@ -40,7 +40,7 @@ namespace Talvomex.Views
 
             var errorMessage = string.Empty;
             // This catch sees only failures in creating or starting the tasks. Failures inside the
-            // requests surface in the continuations and are written to the console there.
+            // requests surface in the continuations and are logged there.
             try
             {
                 var t = new Task<List<ResponseQueryAllAnalysts>>(() =>
@@ -64,9 +64,10 @@ namespace Talvomex.Views
                     }
                     catch (AggregateException aggregateException)
                     {
+                        WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Error, ""));
                         foreach (var exception in aggregateException.InnerExceptions)
                         {
-                            Console.WriteLine(exception.Message);
+                            Log4Net.GetInstance.Logger.Error(exception.Message);
                         }
                     }
                 });
@@ -95,9 +96,10 @@ namespace Talvomex.Views
                     }
                     catch (AggregateException aggregateException)
                     {
+                        WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Error, ""));
                         foreach (var exception in aggregateException.InnerExceptions)
                         {
-                            Console.WriteLine(exception.Message);
+                            Log4Net.GetInstance.Logger.Error(exception.Message);
                         }
                     }
                 });

@@ -335,8 +335,11 @@ namespace Talvomex.Views
                     }
                     defaultCollectionView.GroupDescriptions.Add(new PropertyGroupDescription("RoomType"));
                     // WPF throws if Items is not empty when ItemsSource is set, so the list is
-                    // cleared first.
-                    RoomListView.Items.Clear();
+                    // cleared first; once ItemsSource is set, Items may not be cleared.
+                    if (RoomListView.ItemsSource == null)
+                    {
+                        RoomListView.Items.Clear();
+                    }
                     RoomListView.ItemsSource = defaultCollectionView;
                 }
             }
@@ -396,9 +399,9 @@ namespace Talvomex.Views
                 RoomInfoViewModel item = (RoomInfoViewModel)e.AddedItems[0];
                 BroadcastState broadcastState = BroadcastInfo.GetInstance.CurrentBroadcastState;
                 // Any state other than Unconnected counts as live here. Only a change to a room
-                // with a different LiveId asks for confirmation; re-selecting the same live room
-                // passes through.
-                if (broadcastState != BroadcastState.Unconnected)
+                // with a different LiveId asks for confirmation; re-selecting the same live room,
+                // or picking one while the shell holds no selected room, passes through.
+                if (broadcastState != BroadcastState.Unconnected && shellViewModel != null && shellViewModel.SelectedItem != null)
                 {
                     // The live room is compared by LiveId, not by item reference.
                     if (item.LiveId != shellViewModel.SelectedItem.LiveId)

@@ -167,7 +167,7 @@ namespace Talvomex.Views
                 HomeViewModel.TopbarWindow.IsHDBroadcast = HomeViewModel.TopbarWindow.IsHDBroadcast && room != null && (room.ApplyStatus == 1 || room.ApplyStatus == 3);
                 if (HomeViewModel.LoadingView(HomeViewModel.TopbarWindow.IsHDBroadcast ? ViewType.VideoRoom : ViewType.Room, genericEventArgs.Data))
                 {
-                    SwitchToButton(MarketButton);
+                    SwitchToButton(HomeViewModel.TopbarWindow.IsHDBroadcast ? HdBroadcastButton : BroadcastButton);
                 }
                 return;
             }));

@@ -155,7 +155,7 @@ namespace Talvomex.Views
                         manageUserInfo.SaveUserInfo(userName, password);
                         manageUserInfo.SaveUserSetup(RememberPasswordCheckBox.IsChecked, AutoLoginCheckBox.IsChecked);
                     }));
-                    WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Failed, "登录成功."));
+                    WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Completed, "登录成功."));
                 }
                 else
                 {

@@ -134,7 +134,7 @@ namespace Talvomex.Views
             // height, the menu goes above instead. For example, Top 700 plus Height 400 is 1100,
             // which is more than a height of 1040, so the menu's Top becomes 700 - 400 = 300.
             // Otherwise it becomes 700 + 50 = 750.
-            if (sourceWindow.Top + targetWindow.Height > screen.Height)
+            if (top + targetWindow.Height > screen.Height)
             {
                 targetWindow.Top = top - targetWindow.Height;
             }
@@ -858,12 +858,13 @@ namespace Talvomex.Views
         private void OnCloseWindow(object sender, EventArgs e)
         {
             // The handlers are detached from the window so it no longer calls back into this
-            // control after closing.
+            // control after closing, and the field lets it go so new invites no longer reach it.
             if (this.inviteMeRoomsWindow != null)
             {
                 this.inviteMeRoomsWindow.AcceptedInviteRoomHandler -= this.WindowOnAcceptedInviteRoomHandler;
                 this.inviteMeRoomsWindow.ManageInviteHandler -= this.OnManageInvite;
                 this.inviteMeRoomsWindow.CloseWindowHandler -= this.OnCloseWindow;
+                this.inviteMeRoomsWindow = null;
             }
         }
 

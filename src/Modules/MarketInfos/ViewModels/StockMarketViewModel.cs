@@ -165,13 +165,12 @@ namespace Talvomex.Modules.MarketInfos.ViewModels
                     Items.InsertRange(toBeInserted);
                 }
             }
-            if (firstUpdateKLine)
+            // The first notice waits for a row or a preset StockCode; an empty first update sends none.
+            if (firstUpdateKLine && (Items.Count != 0 || !string.IsNullOrEmpty(StockCode)))
             {
                 firstUpdateKLine = false;
 
-                // Requires at least one row on the first update. Items[0] throws when Items is
-                // empty.
-                var code = Items[0].Code;
+                var code = Items.Count != 0 ? Items[0].Code : null;
 
                 // A preset StockCode takes precedence over the first row.
                 if (!string.IsNullOrEmpty(StockCode))
