@@ -66,6 +66,12 @@ namespace Talvomex.Views
             broadcastControlViewModel = new BroadcastControlViewModel();
             DataContext = broadcastControlViewModel;
 
+            // StartAudio and StopAudio call Start and Stop on it, and a Started reply for this user
+            // may come without a click here (the top bar's play button), so it exists from the start.
+            timer = new DispatcherTimer();
+            timer.Tick += DispatcherTimer_Tick;
+            timer.Interval = new TimeSpan(0, 0, 1);
+
             // Setting the value here fires MasterVolumeSlider_OnValueChanged, so the mic volume is
             // set to 100 when the control is created.
             MasterVolumeSlider.Value = 100;
@@ -161,15 +167,6 @@ namespace Talvomex.Views
                 {
                     return;
                 }
-            }
-
-            // Created lazily on the first click. StartAudio and StopAudio call Start and Stop on
-            // it, so it must exist before a Started reply is handled.
-            if (null == timer)
-            {
-                timer = new DispatcherTimer();
-                timer.Tick += DispatcherTimer_Tick;
-                timer.Interval = new TimeSpan(0, 0, 1);
             }
 
             if (CurrentBroadcastState == BroadcastState.Stoped ||
@@ -710,11 +707,12 @@ namespace Talvomex.Views
                         if (RTMPModHelper.IsContected)
                         {
                             // 22050 matches the rate given to startPushAudioPcm. On a failed send
-                            // the handle is recreated, but this frame is not resent.
+                            // the handle is deleted and recreated, but this frame is not resent.
                             int ret = RTMPModHelper.RTMPMOD_PublishSendAudio(rtmpServerObj, buffer, data.Length, 22050, 1);
                             if (ret != 0)
                             {
                                 Console.WriteLine("RTMPMOD_PublishSendAudio :" + ret);
+                                RTMPModHelper.RTMPMOD_PublishDelete(rtmpServerObj);
                                 ret = RTMPModHelper.RTMPMOD_PublishCreate(ref rtmpServerObj, rtmpServerUrl);
                                 if (ret != 0)
                                 {
@@ -954,6 +952,8 @@ namespace Talvomex.Views
                 {
                     AudioSoundCapture.GetInstance.Stop();
                 }
+                // StartAudio attaches it again.
+                AudioSoundCapture.GetInstance.NewAudioFrameHandler -= GetInstance_NewFrame;
 
                 AudioManager.stopSpeaking();
                 AudioManager.stopMusicPlay();

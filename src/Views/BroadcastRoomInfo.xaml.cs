@@ -50,6 +50,8 @@ namespace Talvomex.Views
         private WindowState _currentWindowState;
         private bool _hasSelectedMusic;
         private Bitmap _newCameraImage;
+        // Held while the camera thread replaces _newCameraImage and while Player_NewFrame copies it.
+        private readonly object _cameraImageLock = new object();
         private bool _isOpenCamera;
         private SelectCaptureWindow.CameraPosition _cameraPosition;
 
@@ -139,7 +141,10 @@ namespace Talvomex.Views
             //add camera image
             if (_newCameraImage != null)
             {
-                tempCameraBitmap = (Bitmap)_newCameraImage.Clone();
+                lock (_cameraImageLock)
+                {
+                    tempCameraBitmap = (Bitmap)_newCameraImage.Clone();
+                }
                 graphics = Graphics.FromImage(tempBitmap);
                 graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 graphics.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
@@ -169,8 +174,8 @@ namespace Talvomex.Views
                     // 全屏 drops the screen frame and sends the camera image alone as the frame.
                     case SelectCaptureWindow.CameraPosition.全屏:
                         tempBitmap.Dispose();
-                        _newCameraImage.RotateFlip(RotateFlipType.Rotate180FlipX);
-                        tempBitmap = (Bitmap)_newCameraImage.Clone();
+                        tempCameraBitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
+                        tempBitmap = (Bitmap)tempCameraBitmap.Clone();
                         break;
                 }
 
@@ -238,6 +243,7 @@ namespace Talvomex.Views
                 Log4Net.GetInstance.Logger.Error("发送截屏数据时，发生错误：" + ex.Message);
                 Log4Net.GetInstance.Logger.Error("发送截屏数据时，发生错误：" + ex.StackTrace);
             }
+            tempBitmap.Dispose();
         }
 
         private void ShowBroadcastContent(BroadcastType type)
@@ -447,8 +453,16 @@ namespace Talvomex.Views
 
         private void captureWindow_ShowCameraImage(object sender, ref Bitmap image)
         {
-            // A private copy that Player_NewFrame reads on later screen frames.
-            _newCameraImage = (Bitmap)image.Clone();
+            // A private copy that Player_NewFrame reads on later screen frames; the copy it
+            // replaces is released.
+            lock (_cameraImageLock)
+            {
+                if (_newCameraImage != null)
+                {
+                    _newCameraImage.Dispose();
+                }
+                _newCameraImage = (Bitmap)image.Clone();
+            }
         }
 
 
@@ -524,7 +538,7 @@ namespace Talvomex.Views
                     case BroadcastState.预告中:
                         // 预告中 clears the shown image and locks the display buttons.
                         CaptureWindowImage.Source = null;
-                        OperateMusic(BroadcastState.已结束, true);
+                        OperateMusic(BroadcastState.预告中, true);
                         ManageButtonState(false);
                         break;
                     case BroadcastState.暂停中:
@@ -716,8 +730,13 @@ namespace Talvomex.Views
 
         private void RoomNoticeTextBox_OnLostFocus(object sender, RoutedEventArgs e)
         {
-            // Losing focus is treated as pressing Return, so the notice is saved either way. The
-            // synthetic event uses the first PresentationSource.
+            // Losing focus is treated as pressing Return, so the notice is saved either way; a box
+            // already hidden by Return was saved there. The synthetic event uses the first
+            // PresentationSource.
+            if (RoomNoticeTextBox.Visibility != Visibility.Visible)
+            {
+                return;
+            }
             RoomNoticeTextBox_OnKeyDown(sender, new KeyEventArgs(Keyboard.PrimaryDevice, PresentationSource.CurrentSources.OfType<PresentationSource>().First(), Environment.TickCount, Key.Return));
         }
         #endregion

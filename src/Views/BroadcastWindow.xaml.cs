@@ -100,6 +100,7 @@ namespace Talvomex.Views
                 // A list not yet arrived comes with UpdateUserListHandler.
                 if (this.RoomInfoManager.Users == null || this.RoomInfoManager.Users.count == 0)
                 {
+                    RequestData.GetInstance.UpdateUserListHandler -= this.sidebarInfoViewModel.UpdateUserList;
                     RequestData.GetInstance.UpdateUserListHandler += this.sidebarInfoViewModel.UpdateUserList;
                 }
                 else
@@ -154,6 +155,7 @@ namespace Talvomex.Views
             {
                 RequestData.GetInstance.RoomUserChangedHandler -= this.sidebarInfoViewModel.UpdateUserList;
                 RequestData.GetInstance.RaiseKickPlayerHandler -= this.sidebarInfoViewModel.OnKickPlayerDataReaded;
+                RequestData.GetInstance.UpdateUserListHandler -= this.sidebarInfoViewModel.UpdateUserList;
             }
             RequestData.GetInstance.PlayControlHandler -= this.BroadcastControlWindow.OnPlayControl;
 

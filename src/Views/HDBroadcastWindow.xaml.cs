@@ -89,7 +89,7 @@ namespace Talvomex.Views
         /// <summary>
         /// Runs on a thread-pool thread once a second. currentTime counts ticks without a
         /// heartbeat, so NotReceiveHeartbeatTimeout is in seconds only because the check timer
-        /// period is 1000 ms.
+        /// period is 1000 ms. Each received heartbeat is counted once.
         /// </summary>
         private void CheckHeartbeat(object obj)
         {
@@ -107,6 +107,7 @@ namespace Talvomex.Views
                     this.currentRetry = 0;
                 }
                 this.currentTime = 0;
+                this.isServerLive = false;
             }
             // With Timeout 15 and Retries 3, retries happen at about 15 s and 30 s, and
             // ReconnectToServer is called at about 45 s. Exact equality means each timeout is
@@ -196,6 +197,7 @@ namespace Talvomex.Views
                 // instead of now.
                 if (this.RoomInfoManager.Users == null || this.RoomInfoManager.Users.count == 0)
                 {
+                    RequestData.GetInstance.UpdateUserListHandler -= this.sidebarInfoViewModel.UpdateUserList;
                     RequestData.GetInstance.UpdateUserListHandler += this.sidebarInfoViewModel.UpdateUserList;
                 }
                 else
@@ -232,6 +234,7 @@ namespace Talvomex.Views
             {
                 RequestData.GetInstance.RoomUserChangedHandler -= this.sidebarInfoViewModel.UpdateUserList;
                 RequestData.GetInstance.RaiseKickPlayerHandler -= this.sidebarInfoViewModel.OnKickPlayerDataReaded;
+                RequestData.GetInstance.UpdateUserListHandler -= this.sidebarInfoViewModel.UpdateUserList;
             }
             RequestData.GetInstance.PlayControlHandler -= this.HdBroadcastControlWindow.OnPlayControl;
 
@@ -259,14 +262,18 @@ namespace Talvomex.Views
             AudioSoundCapture.GetInstance.NewAudioFrameHandler -= this.HdBroadcastRoomInfo.HdBroadcastControl.GetInstance_NewFrame;
 
             // Disposing stops further callbacks, and setting null lets HeartbeatTest create fresh
-            // timers on the next Loaded.
+            // timers on the next Loaded. The check timer goes first, and its running callback is
+            // waited for, since that callback changes the send timer.
+            if (checkHeartbeatTimer != null) {
+                using (var disposed = new ManualResetEvent(false)) {
+                    checkHeartbeatTimer.Dispose(disposed);
+                    disposed.WaitOne();
+                }
+                checkHeartbeatTimer = null;
+            }
             if (sendHeartbeatTimer != null) {
                 sendHeartbeatTimer.Dispose();
                 sendHeartbeatTimer = null;
-            }
-            if (checkHeartbeatTimer != null) {
-                checkHeartbeatTimer.Dispose();
-                checkHeartbeatTimer = null;
             }
         }
     }

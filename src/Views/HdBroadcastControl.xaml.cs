@@ -53,6 +53,11 @@ namespace Talvomex.Views
             }
             broadcastControlViewModel = new BroadcastControlViewModel();
             DataContext = broadcastControlViewModel;
+            // StartAudio calls timer.Start, and a begin response for this user may come without a
+            // click here (the top bar's play button), so the timer exists from the start.
+            timer = new DispatcherTimer();
+            timer.Tick += DispatcherTimer_Tick;
+            timer.Interval = new TimeSpan(0, 0, 1);
             // Setting the value raises ValueChanged, which applies volume 100 straight away.
             MasterVolumeSlider.Value = 100;
 
@@ -125,14 +130,6 @@ namespace Talvomex.Views
                 {
                     return;
                 }
-            }
-            // StartAudio calls timer.Start, so the timer must exist before a begin response for
-            // this user arrives. It is created once, here, before the first begin request.
-            if (timer == null)
-            {
-                timer = new DispatcherTimer();
-                timer.Tick += DispatcherTimer_Tick;
-                timer.Interval = new TimeSpan(0, 0, 1);
             }
             // From Pause the broadcast resumes with no prompt. The state doesn't change here; it
             // changes only when OnPlayControl gets the server's begin or end response.
@@ -545,13 +542,13 @@ namespace Talvomex.Views
         }
         public void GetInstance_NewFrame(object sender, AudioFrameArgs e)
         {
-            byte[] datas = e.AudioFrame; 
             // The queued draw runs later on the UI thread, so it is given its own copy of the
-            // frame and not the array from the event.
+            // frame, taken now, and not the array from the event.
+            byte[] datas = (byte[]) e.AudioFrame.Clone();
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 SpectrumAnalyzerControl.UpdateSpectrumByDatas(
-                       (byte[]) datas.Clone(), 1, datas.Length,22050,SampleFormat.s16);
+                       datas, 1, datas.Length,22050,SampleFormat.s16);
             }));
             if (!TestRtmpH264.IsContected) return;
             lock (locker)
@@ -604,8 +601,8 @@ namespace Talvomex.Views
                     {
                         SpectrumAnalyzerControl.Visibility = Visibility.Visible;
                     }));
-                // Capture errors are only logged. StartAudio still goes on to Speak, starts the
-                // timer and returns true.
+                // A capture error is logged and StartAudio returns false, so the caller ends the
+                // broadcast instead of going on with no audio.
                 try
                 {
                     // With no device chosen, the first listed device is used. If the list is
@@ -628,6 +625,7 @@ namespace Talvomex.Views
                 {
                     Log4Net.GetInstance.Logger.Error("开启音频捕获出错：" + ex.Message);
                     Log4Net.GetInstance.Logger.Error("打开音频设备菜单错误：" + ex.StackTrace);
+                    return false;
                 }
                 SwitchToStartStatus();
                 timer.Start();
@@ -703,6 +701,8 @@ namespace Talvomex.Views
                 {
                     AudioSoundCapture.GetInstance.Stop();
                 }
+                // StartAudio attaches it again.
+                AudioSoundCapture.GetInstance.NewAudioFrameHandler -= GetInstance_NewFrame;
                 // isPause picks Pause or None. The spectrum is then cleared with 22050 zero bytes.
                 CurrentBroadcastState = isPause ? BroadcastState.Pause : BroadcastState.None;
                 Dispatcher.BeginInvoke(new Action(() =>

@@ -219,7 +219,11 @@ namespace Talvomex.Views
             }
             if (newCameraImage != null)
             {
-                System.Drawing.Bitmap cameraBitmap = (System.Drawing.Bitmap) this.newCameraImage.Clone();
+                System.Drawing.Bitmap cameraBitmap;
+                lock (locker)
+                {
+                    cameraBitmap = (System.Drawing.Bitmap) this.newCameraImage.Clone();
+                }
                 System.Drawing.Graphics canvas = System.Drawing.Graphics.FromImage(newBitmap);
                 canvas.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
                 canvas.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.Half;
@@ -252,11 +256,13 @@ namespace Talvomex.Views
                         canvas.DrawImage(cameraBitmap, new System.Drawing.Rectangle(newBitmap.Width -241, 1,240, 180));
                         break;
                     case SelectCaptureWindow.CameraPosition.独占全屏:
+                        canvas.Dispose();
                         newBitmap.Dispose();
-                        // In this mode the camera image becomes the whole frame. Unlike the other
-                        // cases, newCameraImage itself is rotated, not a clone.
-                        this.newCameraImage.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
-                       newBitmap = (System.Drawing.Bitmap) this.newCameraImage.Clone();   //采用new 摄像头新建背景画布
+                        // In this mode the camera image becomes the whole frame, and the logos
+                        // below are drawn on a canvas made on it.
+                        cameraBitmap.RotateFlip(System.Drawing.RotateFlipType.Rotate180FlipX);
+                       newBitmap = (System.Drawing.Bitmap) cameraBitmap.Clone();   //采用new 摄像头新建背景画布
+                        canvas = System.Drawing.Graphics.FromImage(newBitmap);
                         break;
                 }
                 if (this.channelBitmap != null)
@@ -356,6 +362,7 @@ namespace Talvomex.Views
                 Log4Net.GetInstance.Logger.Error("发送截屏数据时，发生错误：" + ex.Message);
                 Log4Net.GetInstance.Logger.Error("发送截屏数据时，发生错误：" + ex.StackTrace);
             }
+            newBitmap.Dispose();
         }
 
         /// <summary>
@@ -429,7 +436,7 @@ namespace Talvomex.Views
             Log4Net.GetInstance.Logger.Error("超清视频模式创建推送流完成。");
             while (true)
             {
-                lock (locker)
+                lock (GlobalData.RtmpLocker)
                 {
                     if (TestRtmpH264.PacketsQueue.Count > 0)
                     {
@@ -531,7 +538,10 @@ namespace Talvomex.Views
         private void StartCapture()
         {
             this.bInitChannelLogo = false;
-            TestRtmpH264.PacketsQueue.Clear();
+            lock (GlobalData.RtmpLocker)
+            {
+                TestRtmpH264.PacketsQueue.Clear();
+            }
             if (captureWindow != null)
             {
                 return;
@@ -629,11 +639,18 @@ namespace Talvomex.Views
 
         /// <summary>
         /// A clone is kept because the caller's bitmap may change after the event. The frame
-        /// handler reads this field on each frame.
+        /// handler reads this field on each frame; the clone it replaces is released.
         /// </summary>
         private void captureWindow_ShowCameraImage(object sender, ref System.Drawing.Bitmap image)
         {
-            this.newCameraImage = (System.Drawing.Bitmap)image.Clone();
+            lock (locker)
+            {
+                if (this.newCameraImage != null)
+                {
+                    this.newCameraImage.Dispose();
+                }
+                this.newCameraImage = (System.Drawing.Bitmap)image.Clone();
+            }
         }
 
         private void CaptureWindowButton_Click(object sender, RoutedEventArgs e)
@@ -1045,7 +1062,7 @@ namespace Talvomex.Views
         public ObservableCollectionEx<LocalImage> ChannelImages { get; set; }
 
         /// <summary>
-        /// Held by the sender loop for each pass over the queue.
+        /// Held while the camera thread replaces newCameraImage and while the frame handler copies it.
         /// </summary>
         private object locker = new object();
 

@@ -179,7 +179,7 @@ namespace Talvomex.Views
 
             var window = Window.GetWindow(this);
             var locationFromScreen = ShareButton.TransformToAncestor(window).Transform(new Point(0, 0));
-            locationFromScreen = this.PointToScreen(locationFromScreen);
+            locationFromScreen = window.PointToScreen(locationFromScreen);
 
             // Puts the share window above the button with its right edge 15 px left of the
             // button's right margin; with button Y=600, height 32, bottom margin 5 and window
@@ -225,13 +225,13 @@ namespace Talvomex.Views
         /// <returns></returns>
         public static string UrlEncode(string str)
         {
-            // Writes each UTF-8 byte as "%" plus lowercase hex, so "A" gives "%41" and "é" gives
-            // "%c3%a9".
+            // Writes each UTF-8 byte as "%" plus two lowercase hex digits, so "A" gives "%41", a tab
+            // "%09" and "é" gives "%c3%a9".
             var builder = new StringBuilder();
             var bytes = Encoding.UTF8.GetBytes(str);
             for (var index = 0; index < bytes.Length; index++)
             {
-                builder.Append("%" + Convert.ToString(bytes[index], 16));
+                builder.Append("%" + bytes[index].ToString("x2"));
             }
             return builder.ToString();
         }

@@ -17,7 +17,7 @@ namespace Talvomex.Modules.Boardcast
         public static DateTime StartDateTime { get; set; }
 
         /// <summary>
-        /// Frames and audio waiting for the HD room's sender thread; filled and drained under different locks.
+        /// Frames and audio waiting for the HD room's sender thread; filled, drained and cleared under GlobalData.RtmpLocker.
         /// </summary>
         public static PacketQueue PacketsQueue { get; } = new PacketQueue();
 
