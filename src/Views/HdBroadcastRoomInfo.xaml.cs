@@ -503,9 +503,9 @@ namespace Talvomex.Views
                     }
                     else
                     {
-                        // With an empty queue the loop polls every 5 ms while still holding the
-                        // lock.
-                        System.Threading.Thread.Sleep(5);
+                        // With an empty queue the loop polls every 5 ms, and the lock is let go
+                        // meanwhile so that the producers can queue.
+                        System.Threading.Monitor.Wait(GlobalData.RtmpLocker, 5);
                     }
 
                     // The stop flag is checked once per pass, so one more packet may be sent after
