@@ -237,7 +237,7 @@ namespace Talvomex.ViewModels
                 case ViewType.MicrowaveWindow:
                     {
                         //修改窗口初始化状态
-                        if ((BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.LiveBroadcast || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.ResetLiveBroadcast))
+                        if ((BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak))
                         {
                             MicrowaveWindow mwWindow = this.CurrentViewControl as MicrowaveWindow;
                             if (mwWindow != null)
@@ -291,7 +291,7 @@ namespace Talvomex.ViewModels
                         // When not live, leaving drops the room control and marks the user out of
                         // the room. When live, the control is kept and the top bar play bar shows
                         // the current broadcast state.
-                        if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.LiveBroadcast && BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.ResetLiveBroadcast)
+                        if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Running && BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Speak)
                         {
                             ActiveRoomInfo.GetInstance.IsInRoom = false;
                             this.BroadcastViewControl = null;
@@ -342,7 +342,7 @@ namespace Talvomex.ViewModels
                             TopbarWindow.CurrentBroadcastWindow = null;
                         }
 
-                        if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.LiveBroadcast && BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.ResetLiveBroadcast)
+                        if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Running && BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Speak)
                         {
                             ActiveRoomInfo.GetInstance.IsInRoom = false;
                             this.BroadcastViewControl = null;
@@ -368,7 +368,7 @@ namespace Talvomex.ViewModels
         public void ResetBroadcastRoomState()
         {
             this.BroadcastViewControl = null;
-            BroadcastInfo.GetInstance.CurrentBroadcastState = BroadcastState.NotInBroadcast;
+            BroadcastInfo.GetInstance.CurrentBroadcastState = BroadcastState.None;
         }
 
         /// <summary>
@@ -568,9 +568,9 @@ namespace Talvomex.ViewModels
                 return;
             }
             //离开直播间
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.LiveBroadcast || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.ResetLiveBroadcast)
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak)
             {
-                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.ExitBroadcast, BroadcastMode.TextMode);
+                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.ExitBroadcast, BroadcastMode.PCMode);
             }
 
             BroadcastRoomApiWrapper.RequestLeaveRoom(info.RoomId);

@@ -102,7 +102,7 @@ namespace Talvomex.Views
 
         /// <summary>
         /// Teardown depends on the state. In Pause, capture is already stopped, so only the server
-        /// is told to stop. Every path ends in Stoped.
+        /// is told to stop. Every path ends in None.
         /// </summary>
         public void Dispose()
         {
@@ -122,7 +122,7 @@ namespace Talvomex.Views
                 RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
             }
 
-            CurrentBroadcastState = BroadcastState.Stoped;
+            CurrentBroadcastState = BroadcastState.None;
         }
 
         /// <summary>
@@ -155,12 +155,12 @@ namespace Talvomex.Views
 
         /// <summary>
         /// This does not change state itself. It only sends a request, and the state changes when
-        /// OnPlayControl gets the server's reply. Confirmation is asked only from Stoped; resuming
+        /// OnPlayControl gets the server's reply. Confirmation is asked only from None; resuming
         /// from Pause sends Start directly. In Hear state nothing is sent.
         /// </summary>
         private void PlayButton_Click(object sender, RoutedEventArgs e)
         {
-            if (CurrentBroadcastState == BroadcastState.Stoped)
+            if (CurrentBroadcastState == BroadcastState.None)
             {
                 MessageBoxResult result = MessageBoxEx.Show(Application.Current.MainWindow, "确定要开始直播吗?", "讯达", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.OK);
                 if (result != MessageBoxResult.OK)
@@ -169,7 +169,7 @@ namespace Talvomex.Views
                 }
             }
 
-            if (CurrentBroadcastState == BroadcastState.Stoped ||
+            if (CurrentBroadcastState == BroadcastState.None ||
                 CurrentBroadcastState == BroadcastState.Pause)
             {
                 RequestData.GetInstance.BroadcastMode = BroadcastMode.PCMode;
@@ -192,7 +192,7 @@ namespace Talvomex.Views
 
         private void StopButton_Click(object sender, RoutedEventArgs e)
         {
-            if (CurrentBroadcastState == BroadcastState.Stoped)
+            if (CurrentBroadcastState == BroadcastState.None)
             {
                 MessageBoxEx.Show("直播并没有开始，不需要停止。", "");
                 return;
@@ -304,7 +304,7 @@ namespace Talvomex.Views
                         if (isMe)
                         {
                             // Leaves the state at Pause. A later Stoped notice or Dispose then
-                            // only moves it to Stoped or sends Stop, because the capture is
+                            // only moves it to None or sends Stop, because the capture is
                             // already torn down.
                             StopAudio(true);
 
@@ -329,7 +329,7 @@ namespace Talvomex.Views
 
                         break;
                     case OperateBroadcastType.Stoped:
-                        OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.Stoped));
+                        OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.None));
 
                         // Reset so the next broadcast counts from zero.
                         playTime = 0;
@@ -426,7 +426,7 @@ namespace Talvomex.Views
 
                 if (roomMessage.curr_lecturer == 0 || isMe)
                 {
-                    status = RoomStatus.Zero;
+                    status = RoomStatus.Ending;
                 }
                 else
                 {
@@ -489,10 +489,10 @@ namespace Talvomex.Views
                         count++;
                         if (2 == count)
                         {
-                            OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.Stoped));
+                            OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.None));
                         }
 
-                        OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.Stoped));
+                        OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.None));
                         break;
                 }
 
@@ -918,7 +918,7 @@ namespace Talvomex.Views
             {
                 AudioManager.stopListen();
                 AudioManager.closeMediaLink();
-                CurrentBroadcastState = BroadcastState.Stoped;
+                CurrentBroadcastState = BroadcastState.None;
             }
             catch (Exception ex)
             {
@@ -929,7 +929,7 @@ namespace Talvomex.Views
         }
 
         /// <summary>
-        /// From Pause it only moves to Stoped, because teardown already ran when pausing. From
+        /// From Pause it only moves to None, because teardown already ran when pausing. From
         /// Running it stops capture, speaking, music, the link and the RTMP stream, and isPause
         /// picks the final state.
         /// </summary>
@@ -937,7 +937,7 @@ namespace Talvomex.Views
         {
             if (CurrentBroadcastState == BroadcastState.Pause)
             {
-                CurrentBroadcastState = BroadcastState.Stoped;
+                CurrentBroadcastState = BroadcastState.None;
                 return;
             }
 
@@ -978,7 +978,7 @@ namespace Talvomex.Views
                     }
                 }
 
-                CurrentBroadcastState = isPause ? BroadcastState.Pause : BroadcastState.Stoped;
+                CurrentBroadcastState = isPause ? BroadcastState.Pause : BroadcastState.None;
             }
             catch (Exception ex)
             {

@@ -228,9 +228,9 @@ namespace Talvomex.Views
                         }
                     }));
 
-                    // Frames are sent to viewers only while the state is 直播中. Otherwise they are
+                    // Frames are sent to viewers only while the state is Running. Otherwise they are
                     // only previewed locally.
-                    if (CurrentBroadcastState == BroadcastState.直播中)
+                    if (CurrentBroadcastState == BroadcastState.Running)
                     {
                         //先发送广播类型数据包
                         RequestData.GetInstance.SendCurrentBroadcastType(CurrentBroadcastType);
@@ -280,9 +280,9 @@ namespace Talvomex.Views
         /// <param name="e"></param>
         public void SwithDisplayType(object sender, GenericEventArgs<BroadcastTypeData> e)
         {
-            // Handled only while the local state is 预告中 and only for the active room. Packets for
+            // Handled only while the local state is Hear and only for the active room. Packets for
             // any other room are dropped.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.预告中)
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Hear)
             {
                 return;
             }
@@ -316,8 +316,8 @@ namespace Talvomex.Views
 
         public void ShowCaptureImage(object sender, GenericEventArgs<CaptureScreenData> e)
         {
-            // Same filter as SwithDisplayType: only 预告中, and only image data for the active room.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.预告中)
+            // Same filter as SwithDisplayType: only Hear, and only image data for the active room.
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState != BroadcastState.Hear)
             {
                 return;
             }
@@ -493,13 +493,13 @@ namespace Talvomex.Views
             SettingButton.IsSelected = false;
             KLineButton.IsSelected = true;
 
-            // The type is sent only when it actually changes and only while 直播中.
+            // The type is sent only when it actually changes and only while Running.
             if (CurrentBroadcastType != BroadcastType.K线)
             {
                 CaptureWindowImage.Visibility = Visibility.Collapsed;
                 KLineArea.Visibility = Visibility.Visible;
                 CurrentBroadcastType = BroadcastType.K线;
-                if (CurrentBroadcastState == BroadcastState.直播中)
+                if (CurrentBroadcastState == BroadcastState.Running)
                 {
                     RequestData.GetInstance.SendCurrentBroadcastType(CurrentBroadcastType);
                 }
@@ -516,7 +516,7 @@ namespace Talvomex.Views
             {
                 switch (CurrentBroadcastState)
                 {
-                    case BroadcastState.直播中:
+                    case BroadcastState.Running:
                         // On going live, the current type and last JPEG are resent so viewers see
                         // the current view without waiting for the next frame.
                         RequestData.GetInstance.SendCurrentBroadcastType(CurrentBroadcastType);
@@ -525,9 +525,9 @@ namespace Talvomex.Views
                             RequestData.GetInstance.SendCaptureScreenData(CurrentImageBytes);
                         }
 
-                        if (CurrentBackgroudMusicState == BroadcastState.暂停中)
+                        if (CurrentBackgroudMusicState == BroadcastState.Pause)
                         {
-                            OperateMusic(BroadcastState.直播中, false);
+                            OperateMusic(BroadcastState.Running, false);
                         }
                         if (_captureWindow != null)
                         {
@@ -535,26 +535,26 @@ namespace Talvomex.Views
                         }
                         ManageButtonState();
                         break;
-                    case BroadcastState.预告中:
-                        // 预告中 clears the shown image and locks the display buttons.
+                    case BroadcastState.Hear:
+                        // Hear clears the shown image and locks the display buttons.
                         CaptureWindowImage.Source = null;
-                        OperateMusic(BroadcastState.预告中, true);
+                        OperateMusic(BroadcastState.Hear, true);
                         ManageButtonState(false);
                         break;
-                    case BroadcastState.暂停中:
+                    case BroadcastState.Pause:
                         if (_captureWindow != null)
                         {
                             _captureWindow.PauseCapture();
                         }
-                        OperateMusic(BroadcastState.暂停中, true);
+                        OperateMusic(BroadcastState.Pause, true);
                         ManageButtonState(false);
                         break;
-                    case BroadcastState.已结束:
+                    case BroadcastState.None:
                         if (_captureWindow != null)
                         {
                             _captureWindow.StopCapture();
                         }
-                        OperateMusic(BroadcastState.已结束, true);
+                        OperateMusic(BroadcastState.None, true);
                         ManageButtonState();
                         break;
                 }
@@ -563,13 +563,13 @@ namespace Talvomex.Views
 
         private void ManageButtonState(bool isEnable = true)
         {
-            if (CurrentBackgroudMusicState == BroadcastState.预告中)
+            if (CurrentBackgroudMusicState == BroadcastState.Hear)
             {
                 KLineButton.IsSelected = true;
                 CaptureWindowButton.IsSelected = false;
             }
 
-            // false disables both display-switch buttons. It is passed for 预告中 and 暂停中.
+            // false disables both display-switch buttons. It is passed for Hear and Pause.
             KLineButton.IsEnabled = isEnable;
             CaptureWindowButton.IsEnabled = isEnable;
         }

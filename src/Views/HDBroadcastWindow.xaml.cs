@@ -251,9 +251,9 @@ namespace Talvomex.Views
                 RequestData.GetInstance.ReceivedRoomChatListHandler -= this.RoomInfoManager.OnGetChatList;
             }
 
-            // Audio is stopped only in the Sending and StopSending states.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Sending ||
-                BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.StopSending)
+            // Audio is stopped only in the Speak and Pause states.
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak ||
+                BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Pause)
             {
                 this.HdBroadcastRoomInfo.HdBroadcastControl.StopAudio(false);
             }

@@ -90,11 +90,11 @@ namespace Talvomex.Views
             else if (CurrentBroadcastState == BroadcastState.Speak)
             {
                 StopAudio(false);
-                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
             }
             else if(CurrentBroadcastState == BroadcastState.Pause)
             {
-                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
             }
             CurrentBroadcastState = BroadcastState.None;
         }
@@ -136,7 +136,7 @@ namespace Talvomex.Views
             if (CurrentBroadcastState == BroadcastState.None || CurrentBroadcastState == BroadcastState.Pause)
             {
                 RequestData.GetInstance.BroadcastMode = BroadcastMode.Hd;
-                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateBegin, BroadcastMode.Hd);
+                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Start, BroadcastMode.Hd);
             }
             else if (CurrentBroadcastState == BroadcastState.Speak)
             {
@@ -150,7 +150,7 @@ namespace Talvomex.Views
                 // running until StopAudio runs on the end response.
                 AudioSoundCapture.GetInstance.NewAudioFrameHandler -= GetInstance_NewFrame;
 
-                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
             }
         }
 
@@ -168,7 +168,7 @@ namespace Talvomex.Views
                 return;
             }
 
-            RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+            RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
         }
 
         public void OnPlayControl(object sender, PlayControlDataEventArgs e)
@@ -196,7 +196,7 @@ namespace Talvomex.Views
             {
                 switch ((OperateBroadcastType) responseOperateLive.active)
                 {
-                    case OperateBroadcastType.OperateBeginResponse:
+                    case OperateBroadcastType.Started:
                         if (isMe) //如果是自己操作的，直播状态，表示开启了直播
                         {
                             // If local audio fails to start, an end request goes out, so the room
@@ -204,7 +204,7 @@ namespace Talvomex.Views
                             var res = StartAudio();
                             if (!res)
                             {
-                                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+                                RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
                             }
                             else
                             {
@@ -240,7 +240,7 @@ namespace Talvomex.Views
                             }
                         }
                         break;
-                    case OperateBroadcastType.OperatePause:
+                    case OperateBroadcastType.Paused:
                         // The Pause event is raised before the local state changes. For the host,
                         // StopAudio(true) moves Speak to Pause and keeps playTime, so resuming
                         // counts on from the same time.
@@ -256,7 +256,7 @@ namespace Talvomex.Views
                             Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "等待开始直播"));
                         }
                         break;
-                    case OperateBroadcastType.OperateEndResponse:
+                    case OperateBroadcastType.Stoped:
                         OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.None));
                         //如果是心跳即时没有恢复，在这还需要将时间重置。
                         playTime = 0;
@@ -340,14 +340,14 @@ namespace Talvomex.Views
                 // treated as Ending below.
                 if (isme) //如果当前是自己的直播，则结束直播。
                 {
-                    RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.OperateEnd, BroadcastMode.Normal);
+                    RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
                 }
                 var status = roomMessage.curr_lecturer == 0 || isme
                                  ? (int) RoomStatus.Ending
                                  : roomMessage.status;
                 switch ((RoomStatus) status)
                 {
-                    case RoomStatus.HdBroadcasting:
+                    case RoomStatus.Running:
                         if (roomMessage.mode == (int) BroadcastMode.Hd) //超清直播模式
                         {
                             var res = StartHear();
@@ -377,7 +377,7 @@ namespace Talvomex.Views
                                 }));
                         }
                         break;
-                    case RoomStatus.Pausing:
+                    case RoomStatus.Pause:
                         StopHear();
                         Dispatcher.BeginInvoke(new Action(() =>
                             {

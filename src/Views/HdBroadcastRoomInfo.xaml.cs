@@ -304,7 +304,7 @@ namespace Talvomex.Views
             try
             {
                 if (this.captureWindow != null && captureWindow.IsSequentCapture
-                    && CurrentBroadcastState == BroadcastState.开始直播 && RequestData.GetInstance.BroadcastMode == BroadcastMode.优质_普通)
+                    && CurrentBroadcastState == BroadcastState.Speak && RequestData.GetInstance.BroadcastMode == BroadcastMode.Hd)
                 {
                     // The sender thread is started lazily by the first frame that qualifies.
                     // Frames are only queued while the stream reports connected.
@@ -675,7 +675,7 @@ namespace Talvomex.Views
                 {
                     // Starting a broadcast leaves listening mode and resumes an existing capture
                     // window.
-                    case BroadcastState.开始直播:
+                    case BroadcastState.Speak:
                         StopHearing();
 
                         if (captureWindow != null)
@@ -683,14 +683,14 @@ namespace Talvomex.Views
                             captureWindow.RestartCapture();
                         }
                         break;
-                    case BroadcastState.启动听筒:
+                    case BroadcastState.Hear:
                         // Listening mode clears the captured preview and shows the embedded page
                         // instead.
                         CaptureWindowImage.Source = null;
                         StartHearing();
 
                         break;
-                    case BroadcastState.暂停直播:
+                    case BroadcastState.Pause:
                         if (captureWindow != null)
                         {
                             captureWindow.PauseCapture();
@@ -698,7 +698,7 @@ namespace Talvomex.Views
                         StopHearing();
                         break;
 
-                    case BroadcastState.结束直播:
+                    case BroadcastState.None:
                         if (captureWindow != null)
                         {
                             captureWindow.StopCapture();

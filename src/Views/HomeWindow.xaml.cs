@@ -51,7 +51,7 @@ namespace Talvomex.Views
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             if (shellViewModel != null)
             {
-                shellViewModel.LoadingView(ViewType.MicroGraphWindow);
+                shellViewModel.LoadingView(ViewType.MicrowaveWindow);
             }
         }
 
@@ -62,7 +62,7 @@ namespace Talvomex.Views
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             if (shellViewModel != null)
             {
-                shellViewModel.LoadingView(ViewType.MarketInfoWindow);
+                shellViewModel.LoadingView(ViewType.MarketWindow);
             }
         }
 
@@ -73,7 +73,7 @@ namespace Talvomex.Views
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             if (shellViewModel != null)
             {
-                shellViewModel.LoadingView(ViewType.NewsInfoWindow);
+                shellViewModel.LoadingView(ViewType.NewsWindow);
             }
         }
 
@@ -102,10 +102,10 @@ namespace Talvomex.Views
         private void BroadcastButton_Click(object sender, RoutedEventArgs e)
         {
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
-            // While live, in either Broadcast or MonitoringVoice, the room is not entered again
+            // While live, in either Running or Hear, the room is not entered again
             // and only the view switches. That switch is refused while an HD session is running.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast
-                || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.MonitoringVoice)
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running
+                || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Hear)
             {
                 if (shellViewModel != null)
                 {
@@ -226,8 +226,8 @@ namespace Talvomex.Views
             ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             // This mirrors the normal broadcast button. While live, the switch is refused unless
             // the session is already HD.
-            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast
-                || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.MonitoringVoice)
+            if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running
+                || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Hear)
             {
                 if (shellViewModel != null)
                 {
@@ -240,7 +240,7 @@ namespace Talvomex.Views
                         return;
                     }
                     shellViewModel.TopbarWindow.IsHDBroadcast = true;
-                    shellViewModel.LoadingView(ViewType.HdBroadcastWindow);
+                    shellViewModel.LoadingView(ViewType.HDBroadcastWindow);
                 }
                 return;
             }
@@ -398,10 +398,10 @@ namespace Talvomex.Views
             {
                 RoomInfoViewModel item = (RoomInfoViewModel)e.AddedItems[0];
                 BroadcastState broadcastState = BroadcastInfo.GetInstance.CurrentBroadcastState;
-                // Any state other than Unconnected counts as live here. Only a change to a room
+                // Any state other than None counts as live here. Only a change to a room
                 // with a different LiveId asks for confirmation; re-selecting the same live room,
                 // or picking one while the shell holds no selected room, passes through.
-                if (broadcastState != BroadcastState.Unconnected && shellViewModel != null && shellViewModel.SelectedItem != null)
+                if (broadcastState != BroadcastState.None && shellViewModel != null && shellViewModel.SelectedItem != null)
                 {
                     // The live room is compared by LiveId, not by item reference.
                     if (item.LiveId != shellViewModel.SelectedItem.LiveId)

@@ -92,11 +92,11 @@ namespace Talvomex.Views
 
             var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
             // The current room is kept while it is entered or live, and left in every other state.
-            if (state != BroadcastState.Enter && state != BroadcastState.Living)
+            if (state != BroadcastState.Enter && state != BroadcastState.Running)
             {
                 HomeViewModel.LeaveRoom();
             }
-            if (HomeViewModel.LoadingView(ViewType.Home))       // 加载成功才进入页面，否则不进入
+            if (HomeViewModel.LoadingView(ViewType.HomeWindow))       // 加载成功才进入页面，否则不进入
             {
                 SwitchToButton(HomeButton);
             }
@@ -109,7 +109,7 @@ namespace Talvomex.Views
             ShowWaitingWindow();
             WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Waiting, "正在切换到行情..."));
 
-            if (HomeViewModel.LoadingView(ViewType.Market))
+            if (HomeViewModel.LoadingView(ViewType.MarketWindow))
             {
                 SwitchToButton(MarketButton);
             }
@@ -120,7 +120,7 @@ namespace Talvomex.Views
         {
             var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
             // While an HD broadcast is active, the user cannot switch to normal broadcast.
-            if (state != BroadcastState.Idle && HomeViewModel.TopbarWindow.IsHDBroadcast) 
+            if (state != BroadcastState.None && HomeViewModel.TopbarWindow.IsHDBroadcast) 
             {
                 MessageBoxResult result = MessageBoxEx.Show(Application.Current.MainWindow, "正在超清直播中，停止当前直播后可切换到普通直播。", "盈通", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK);
                 if (result == MessageBoxResult.OK)
@@ -132,7 +132,7 @@ namespace Talvomex.Views
             // normal mode.
             HomeViewModel.TopbarWindow.IsHDBroadcast = false;
             // If the room view is already showing, only the selection changes.
-            if (HomeViewModel.CurrentViewType == ViewType.Room)
+            if (HomeViewModel.CurrentViewType == ViewType.BroadcastWindow)
             {
                 SwitchToButton(BroadcastButton);
                 return;
@@ -140,9 +140,9 @@ namespace Talvomex.Views
 
             // Already inside a room whose view is kept: the room view is shown again without
             // entering the room a second time. A view dropped on leaving enters the room again.
-            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast))
+            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running))
             {
-                if (HomeViewModel.LoadingView(ViewType.Room))
+                if (HomeViewModel.LoadingView(ViewType.BroadcastWindow))
                 {
                     SwitchToButton(BroadcastButton);
                 }
@@ -165,7 +165,7 @@ namespace Talvomex.Views
                 // The HD room opens only for a room whose trial is on (ApplyStatus 1 or 3), as HomeWindow checks.
                 var room = ActiveRoomInfo.GetInstance.ActiveRoom;
                 HomeViewModel.TopbarWindow.IsHDBroadcast = HomeViewModel.TopbarWindow.IsHDBroadcast && room != null && (room.ApplyStatus == 1 || room.ApplyStatus == 3);
-                if (HomeViewModel.LoadingView(HomeViewModel.TopbarWindow.IsHDBroadcast ? ViewType.VideoRoom : ViewType.Room, genericEventArgs.Data))
+                if (HomeViewModel.LoadingView(HomeViewModel.TopbarWindow.IsHDBroadcast ? ViewType.HDBroadcastWindow : ViewType.BroadcastWindow, genericEventArgs.Data))
                 {
                     SwitchToButton(HomeViewModel.TopbarWindow.IsHDBroadcast ? HdBroadcastButton : BroadcastButton);
                 }
@@ -177,7 +177,7 @@ namespace Talvomex.Views
         {
             ShowWaitingWindow();
             WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Waiting, "正在进入我的空间..."));
-            if (HomeViewModel.LoadingView(ViewType.Personal))
+            if (HomeViewModel.LoadingView(ViewType.DashboardWindow))
             {
                 SwitchToButton(DashboardButton);
             }
@@ -192,7 +192,7 @@ namespace Talvomex.Views
         {
             ShowWaitingWindow();
             WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Waiting, "正在进入消息..."));
-            if (HomeViewModel.LoadingView(ViewType.Notification))
+            if (HomeViewModel.LoadingView(ViewType.MessageWindow))
             {
                 SwitchToButton(MessageButton);
             }
@@ -229,7 +229,7 @@ namespace Talvomex.Views
         {
             ShowWaitingWindow();
             WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Waiting, "正在进入微播..."));
-            if (HomeViewModel.LoadingView(ViewType.MicroBroadcast))
+            if (HomeViewModel.LoadingView(ViewType.MicrowaveWindow))
             {
                 SwitchToButton(MicroBroadcastButton);
             }
@@ -242,7 +242,7 @@ namespace Talvomex.Views
             var state = BroadcastInfo.GetInstance.CurrentBroadcastState;
             // Mirrors the normal-broadcast guard: a normal broadcast that is not idle blocks
             // switching to HD.
-            if (state != BroadcastState.Idle && !HomeViewModel.TopbarWindow.IsHDBroadcast)
+            if (state != BroadcastState.None && !HomeViewModel.TopbarWindow.IsHDBroadcast)
             {
                 MessageBoxResult result = MessageBoxEx.Show(Application.Current.MainWindow, "正在普通直播模式中，停止当前直播后可切换到超清直播。", "盈通", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK);
                 if (result == MessageBoxResult.OK)
@@ -252,16 +252,16 @@ namespace Talvomex.Views
             }
             RoomInfoViewModel roomInfoViewModel = HomeViewModel.SelectedItem;
             // The selection is read before the branches because only the idle path below uses it.
-            if (HomeViewModel.CurrentViewType == ViewType.VideoRoom)
+            if (HomeViewModel.CurrentViewType == ViewType.HDBroadcastWindow)
             {
                 SwitchToButton(HdBroadcastButton);
                 return;
             }
 
             // Already inside a room whose view is kept: the HD room view is loaded without entering again.
-            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Broadcast))
+            if (HomeViewModel.BroadcastViewControl != null && (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Enter || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running))
             {
-                if (HomeViewModel.LoadingView(ViewType.VideoRoom))
+                if (HomeViewModel.LoadingView(ViewType.HDBroadcastWindow))
                 {
                     SwitchToButton(HdBroadcastButton);
                 }

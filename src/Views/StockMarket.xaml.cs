@@ -167,7 +167,7 @@ namespace Talvomex.Views
 
                 if (shellViewModel != null && stockData != null)
                 {
-                    shellViewModel.LoadingView(ViewType.StockDetail, stockData.Code);
+                    shellViewModel.LoadingView(ViewType.MarketWindow, stockData.Code);
                     var home = Application.Current.MainWindow as Shell;
                 }
             }

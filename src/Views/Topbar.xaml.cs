@@ -228,8 +228,8 @@ namespace Talvomex.Views
             {
                 // The broadcast control window is disposed before closing only while audio or
                 // video is playing. In every state the shell is closed.
-                if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.PlayAudio
-                    || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.PlayVideo)
+                if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running
+                    || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak)
                 {
                     var shellView = Application.Current.MainWindow.DataContext as ShellViewModel;
                     if (shellView != null)
@@ -506,17 +506,17 @@ namespace Talvomex.Views
         /// </param>
         private void PlayButton_Click(object sender, RoutedEventArgs e)
         {
-            // None and Stop start a normal-mode broadcast. PlayAudio asks first and then stops.
-            // Any other state, such as PlayVideo, does nothing on click.
+            // None and Stop start a normal-mode broadcast. Running asks first and then stops.
+            // Any other state, such as Speak, does nothing on click.
             BroadcastState state = BroadcastInfo.GetInstance.CurrentBroadcastState;
             switch (state)
             {
                 case BroadcastState.None:
                 case BroadcastState.Stop:
                     RequestData.GetInstance.OperateBroadcast(
-                        OperateBroadcastType.Start, BroadcastMode.Normal);
+                        OperateBroadcastType.Start, BroadcastMode.PCMode);
                     break;
-                case BroadcastState.PlayAudio:
+                case BroadcastState.Running:
                     MessageBoxResult result = MessageBoxEx.Show("确定要停止直播吗?", "直播助手", MessageBoxButton.OKCancel, MessageBoxImage.Question, MessageBoxResult.OK);
                     if (result != MessageBoxResult.OK)
                     {
@@ -525,7 +525,7 @@ namespace Talvomex.Views
 
                     // The stop request is sent before the local room and views are torn down.
                     RequestData.GetInstance.OperateBroadcast(
-                        OperateBroadcastType.Stop, BroadcastMode.Normal);
+                        OperateBroadcastType.Stop, BroadcastMode.PCMode);
 
                     this.PlayControlBar.Visibility = Visibility.Collapsed;
 
@@ -540,7 +540,7 @@ namespace Talvomex.Views
                         this.CurrentBroadcastWindow = null;
                         // A microwave view that is showing is reset to its initial state after the
                         // stop.
-                        if (shellView.CurrentViewType == ViewType.Microwave)
+                        if (shellView.CurrentViewType == ViewType.MicrowaveWindow)
                         {
                             var microWindow = shellView.CurrentViewControl as MicrowaveWindow;
                             if (microWindow !=  null)
@@ -561,11 +561,11 @@ namespace Talvomex.Views
         /// <param name="state"> 状态 </param>
         public void SetPlayStatus(BroadcastState state)
         {
-            // Only PlayAudio and Stop change the button. None, PlayVideo and any other state leave
+            // Only Running and Stop change the button. None, Speak and any other state leave
             // its image and tooltip as they were.
             switch (state)
             {
-                case BroadcastState.PlayAudio:
+                case BroadcastState.Running:
                     this.PlayButton.ImageSource = new BitmapImage(new Uri("/Talvomex;component/Resources/Images/Stop_press-topmenu.png", UriKind.RelativeOrAbsolute));
                     this.PlayButton.AlternativeImageSource = new BitmapImage(new Uri("/Talvomex;component/Resources/Images/Stop_topmenu.png", UriKind.RelativeOrAbsolute));
                     this.PlayButton.ToolTip = "停止";
@@ -594,11 +594,11 @@ namespace Talvomex.Views
             {
                 if (!this.IsHDBroadcast)
                 {
-                    shellView.LoadingView(ViewType.BroadcastDashBoard);
+                    shellView.LoadingView(ViewType.BroadcastWindow);
                 }
                 else
                 {
-                    shellView.LoadingView(ViewType.HDBroadcast);
+                    shellView.LoadingView(ViewType.HDBroadcastWindow);
                 }
             }
         }
@@ -638,7 +638,7 @@ namespace Talvomex.Views
             var shellView = Application.Current.MainWindow.DataContext as ShellViewModel;
             if (shellView != null)
             {
-                shellView.LoadingView(ViewType.ChatRoom);
+                shellView.LoadingView(ViewType.MessageWindow);
             }
         }
 

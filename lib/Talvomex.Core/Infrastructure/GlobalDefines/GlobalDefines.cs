@@ -1,8 +1,5 @@
 namespace Talvomex.Infrastructure.GlobalDefines
 {
-    // The files name one value under several names. Each meaning has one value and the other
-    // names alias it, so a switch never holds two labels of one value.
-
     /// <summary>
     /// The views the shell can load.
     /// </summary>
@@ -11,29 +8,13 @@ namespace Talvomex.Infrastructure.GlobalDefines
         // Nothing loaded yet, so the first LoadingView is not taken for a reload.
         None = 0,
         HomeWindow = 1,
-        Home = HomeWindow,
         MarketWindow = 2,
-        Market = MarketWindow,
-        MarketInfoWindow = MarketWindow,
-        StockDetail = MarketWindow,
         NewsWindow = 3,
-        NewsInfoWindow = NewsWindow,
         BroadcastWindow = 4,
-        Room = BroadcastWindow,
-        BroadcastDashBoard = BroadcastWindow,
         MicrowaveWindow = 5,
-        MicroBroadcast = MicrowaveWindow,
-        Microwave = MicrowaveWindow,
-        MicroGraphWindow = MicrowaveWindow,
         MessageWindow = 6,
-        Notification = MessageWindow,
-        ChatRoom = MessageWindow,
         DashboardWindow = 7,
-        Personal = DashboardWindow,
-        HDBroadcastWindow = 8,
-        VideoRoom = HDBroadcastWindow,
-        HDBroadcast = HDBroadcastWindow,
-        HdBroadcastWindow = HDBroadcastWindow
+        HDBroadcastWindow = 8
     }
 
     /// <summary>
@@ -41,43 +22,22 @@ namespace Talvomex.Infrastructure.GlobalDefines
     /// </summary>
     public enum BroadcastState
     {
-        // Not in a broadcast; the text room's Stoped (已结束) is this idle state too.
+        // Not in a broadcast; the text room's idle state after a stop too.
         None = 0,
-        Idle = None,
-        Unconnected = None,
-        NotInBroadcast = None,
-        结束直播 = None,
-        Stoped = None,
-        已结束 = None,
 
         // A room was entered, nothing on air.
         Enter = 1,
 
         // This user hosts a text room on air.
         Running = 2,
-        PlayAudio = Running,
-        LiveBroadcast = Running,
-        Living = Running,
-        Broadcast = Running,
-        直播中 = Running,
 
         // This user hosts an HD room on air.
         Speak = 3,
-        PlayVideo = Speak,
-        ResetLiveBroadcast = Speak,
-        Sending = Speak,
-        开始直播 = Speak,
 
         // Listening to another host.
         Hear = 4,
-        MonitoringVoice = Hear,
-        预告中 = Hear,
-        启动听筒 = Hear,
 
         Pause = 5,
-        StopSending = Pause,
-        暂停中 = Pause,
-        暂停直播 = Pause,
 
         // A value of its own: Topbar's PlayButton_Click lists None and Stop side by side.
         Stop = 6
@@ -90,16 +50,11 @@ namespace Talvomex.Infrastructure.GlobalDefines
     {
         OperateInvalid = 0,
         Start = 1,
-        OperateBegin = Start,
         Stop = 2,
-        OperateEnd = Stop,
         ExitBroadcast = 3,
         Started = 4,
-        OperateBeginResponse = Started,
         Paused = 5,
-        OperatePause = Paused,
-        Stoped = 6,
-        OperateEndResponse = Stoped
+        Stoped = 6
     }
 
     /// <summary>
@@ -107,12 +62,9 @@ namespace Talvomex.Infrastructure.GlobalDefines
     /// </summary>
     public enum RoomStatus
     {
-        Zero = 0,
-        Ending = Zero,
+        Ending = 0,
         Running = 1,
-        HdBroadcasting = Running,
-        Pause = 2,
-        Pausing = Pause
+        Pause = 2
     }
 
     /// <summary>

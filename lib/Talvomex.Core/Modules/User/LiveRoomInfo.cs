@@ -28,11 +28,8 @@ namespace Talvomex.Modules.User
     public enum BroadcastMode
     {
         PCMode = 0,
-        Normal = PCMode,
-        TextMode = PCMode,
         PhoneMode = 1,
-        Hd = 2,
-        优质_普通 = Hd
+        Hd = 2
     }
 
     public enum RoomType
