@@ -23,10 +23,9 @@ namespace Talvomex.ViewModels
 
         public void OnRaisePraise(object sender, RaisePraiseEventArgs e)
         {
-            RaisePraise praiseData = e.RaisePraiseData;
             // The server's count replaces the local value rather than adding to it, so a repeated
             // notice never counts twice.
-            this.PraiseCount = praiseData.Count;
+            this.PraiseCount = e.RaisePraiseData.Count;
         }
     }
 }

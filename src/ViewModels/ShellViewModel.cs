@@ -220,7 +220,6 @@ namespace Talvomex.ViewModels
                         // SelectedItem must be set before a broadcast view is entered.
                         TopbarWindow.SelectedRoomTextBlock.Text = this.SelectedItem.Title;
                         TopbarWindow.RoomInfoArea.Visibility = Visibility.Visible;
-                        TopbarViewModel viewModel = TopbarWindow.DataContext as TopbarViewModel;
                     }
                     #endregion
                     #region 离开k线界面
@@ -237,7 +236,7 @@ namespace Talvomex.ViewModels
                 case ViewType.MicrowaveWindow:
                     {
                         //修改窗口初始化状态
-                        if ((BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak))
+                        if (BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Running || BroadcastInfo.GetInstance.CurrentBroadcastState == BroadcastState.Speak)
                         {
                             MicrowaveWindow mwWindow = this.CurrentViewControl as MicrowaveWindow;
                             if (mwWindow != null)
@@ -262,7 +261,6 @@ namespace Talvomex.ViewModels
                             TopbarWindow.PlayControlBar.Visibility = Visibility.Collapsed;
                             TopbarWindow.SelectedRoomTextBlock.Text = this.SelectedItem.Title;
                             TopbarWindow.RoomInfoArea.Visibility = Visibility.Visible;
-                            TopbarViewModel viewModel = TopbarWindow.DataContext as TopbarViewModel;
                         }
                     }
                     break;
@@ -382,7 +380,6 @@ namespace Talvomex.ViewModels
                 return;
             }
 
-            HomeWindow homeWindow = this.CurrentViewControl as HomeWindow;
             MarketWindow marketWindow = this.CurrentViewControl as MarketWindow;
 
             if (marketWindow != null)
@@ -403,7 +400,6 @@ namespace Talvomex.ViewModels
                 return;
             }
 
-            HomeWindow homeWindow = this.CurrentViewControl as HomeWindow;
             MarketWindow marketWindow = this.CurrentViewControl as MarketWindow;
             if (marketWindow != null)
             {
@@ -419,22 +415,22 @@ namespace Talvomex.ViewModels
         /// </summary>
         private void GetUserInfo()
         {
-            UintCell AnalystsInfo = AuthenticationUser.GetInstance.User;
+            UintCell currentUser = AuthenticationUser.GetInstance.User;
             sys_GetUserInfo userInfo = new sys_GetUserInfo()
             {
-                UId = AnalystsInfo.UserId
+                UId = currentUser.UserId
             };
 
             try
             {
                 sys_UsersAnalystsInfo config = sys_UserManager_BLL.get_Sys_AnalystsConfig(userInfo);
-                AnalystsRankInfo reankInfo = SysServiceConfig_BLL.GetAnalystsRankInfo(userInfo);
+                AnalystsRankInfo rankInfo = SysServiceConfig_BLL.GetAnalystsRankInfo(userInfo);
 
                 UintCell user = AuthenticationUser.GetInstance.User;
                 user.HeadImg = config.HeadImg;
                 user.NickName = config.NickName;
                 AuthenticationUser.GetInstance.AnalystsInfo = config;
-                AuthenticationUser.GetInstance.AnalystsRankInfo = reankInfo;
+                AuthenticationUser.GetInstance.AnalystsRankInfo = rankInfo;
             }
             catch (Exception ex)
             {

@@ -187,7 +187,7 @@ namespace Talvomex.Views
                         var btn = (Button)sender;
                         analyst = (IResponseQueryAnalyst)btn.Tag;
                         AllAnalystsListBox.SelectedItem = analyst;
-                    }), new object[0]);
+                    }));
                     if (analyst != null)
                     {
                         // When ManageAnalystInRoom returns false, no message is shown.
@@ -256,8 +256,8 @@ namespace Talvomex.Views
                 {
                     // Tag and DataContext are bound to the same item, so this removes the row
                     // whose button was clicked.
-                    var ow = btn.DataContext as ResponseQueryAnalystInRoom;
-                    ((ObservableCollection<ResponseQueryAnalystInRoom>)AnalystsInRoomListBox.ItemsSource).Remove(ow);
+                    var row = btn.DataContext as ResponseQueryAnalystInRoom;
+                    ((ObservableCollection<ResponseQueryAnalystInRoom>)AnalystsInRoomListBox.ItemsSource).Remove(row);
                 }
             }
             catch (Exception ex)

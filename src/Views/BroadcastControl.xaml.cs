@@ -142,10 +142,9 @@ namespace Talvomex.Views
         private void DispatcherTimer_Tick(object sender, EventArgs e)
         {
             playTime++;
-            // playTime counts seconds and a DateTime tick is 100 ns, hence the factor of
-            // 10,000,000. For example, 3725 s gives 37,250,000,000 ticks, which is 1 h 02 min 05
-            // s.
-            var date = new DateTime(playTime*10000000);
+            // playTime counts seconds and a DateTime tick is 100 ns, hence TimeSpan.TicksPerSecond.
+            // For example, 3725 s gives 37,250,000,000 ticks, which is 1 h 02 min 05 s.
+            var date = new DateTime(playTime*TimeSpan.TicksPerSecond);
             // Day starts at 1, so (Day-1)*24 + Hour gives total hours past 24. For example, 90,000
             // s is day 2, hour 1, so the hours field shows 25.
             PlayTimeTextBlock.Text = (date.Day - 1)*24 + date.Hour + string.Format("{0::mm:ss}", date);
@@ -234,14 +233,14 @@ namespace Talvomex.Views
                 return;
             }
 
-            var mode = HandleJson.DeserializeJson<ResponseOperateLive>(liveSession.Json);
+            var responseOperateLive = HandleJson.DeserializeJson<ResponseOperateLive>(liveSession.Json);
 
             //自己操作的还是其它用户
-            var isMe = AuthenticationUser.GetInstance.UserId == mode.operatorId;
+            var isMe = AuthenticationUser.GetInstance.UserId == responseOperateLive.operatorId;
 
             try
             {
-                switch ((OperateBroadcastType) mode.active)
+                switch ((OperateBroadcastType) responseOperateLive.active)
                 {
                     case OperateBroadcastType.Started:
                         if (isMe)
@@ -769,7 +768,7 @@ namespace Talvomex.Views
             {
                 Dispatcher.BeginInvoke(new Action(() =>
                 {
-                    MasterVolumeSlider.Value = (100);
+                    MasterVolumeSlider.Value = 100;
                 }));
 
                 var userId = AuthenticationUser.GetInstance.UserId;
@@ -1033,7 +1032,7 @@ namespace Talvomex.Views
             }
         }
         #region 背景音乐库
-        private void BGMusic_Click(object sender, System.Windows.RoutedEventArgs e)
+        private void BGMusic_Click(object sender, RoutedEventArgs e)
         {
             if (PopBackGroundMusic.IsOpen == false)
             {

@@ -69,7 +69,7 @@ namespace Talvomex.Views
                 text,
                 System.Globalization.CultureInfo.InvariantCulture,
                 FlowDirection.LeftToRight,
-                new Typeface(fontFamily.ToString()),
+                new Typeface(fontFamily),
                 fontSize,
                 System.Windows.Media.Brushes.Black);
 
@@ -642,10 +642,10 @@ namespace Talvomex.Views
         {
             // The handler unsubscribes itself so the dialog is not held by this view after it
             // reports.
-            var temp = sender as BroadcastRoomSetting;
-            if (temp != null)
+            var settingWindow = sender as BroadcastRoomSetting;
+            if (settingWindow != null)
             {
-                temp.NotifySettingResult -= SettingWindowOnNotifySettingResult;
+                settingWindow.NotifySettingResult -= SettingWindowOnNotifySettingResult;
             }
             var result = e.Data;
             if (result)//通知直播间标题，icon已经改变

@@ -25,7 +25,7 @@ namespace Talvomex.Views
     public partial class HdBroadcastControl : IDisposable
     {
         private readonly BroadcastControlViewModel broadcastControlViewModel;
-        private nint rtmpServer;
+        private IntPtr rtmpServer;
         private readonly string ip;
         private readonly int port;
         private BroadcastState broadcastState;
@@ -201,8 +201,7 @@ namespace Talvomex.Views
                         {
                             // If local audio fails to start, an end request goes out, so the room
                             // doesn't stay in a broadcasting state with no audio.
-                            var res = StartAudio();
-                            if (!res)
+                            if (!StartAudio())
                             {
                                 RequestData.GetInstance.OperateBroadcast(OperateBroadcastType.Stop, BroadcastMode.PCMode);
                             }
@@ -228,8 +227,7 @@ namespace Talvomex.Views
                                     MasterVolumeSlider.IsEnabled = false;
                                     AudioChannelBtn.IsEnabled = false;
                                 }));
-                            var res = StartHear();
-                            if (res)
+                            if (StartHear())
                             {
                                 Dispatcher.BeginInvoke(new Action(() => PlayButton.ToolTip = "正在直播中…"));
                                 OnManageBroadcastStateHandler(new GenericEventArgs<BroadcastState>(BroadcastState.Hear));
@@ -350,8 +348,7 @@ namespace Talvomex.Views
                     case RoomStatus.Running:
                         if (roomMessage.mode == (int) BroadcastMode.Hd) //超清直播模式
                         {
-                            var res = StartHear();
-                            if (res)
+                            if (StartHear())
                             {
                                 Dispatcher.BeginInvoke(new Action(() =>
                                     {
@@ -555,7 +552,7 @@ namespace Talvomex.Views
             {
                 // Lock order is locker first, then GlobalData.RtmpLocker; any other code that
                 // takes both must take them in this order, or the two threads can deadlock.
-                lock (Talvomex.Infrastructure.Common.GlobalData.RtmpLocker)
+                lock (GlobalData.RtmpLocker)
                 {
                     try
                     {

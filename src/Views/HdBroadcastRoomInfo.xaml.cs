@@ -331,8 +331,7 @@ namespace Talvomex.Views
                 using (MemoryStream memoryStream = new MemoryStream())
                 {
                     newBitmap.Save(memoryStream, System.Drawing.Imaging.ImageFormat.Jpeg);
-                    byte[] bytes = memoryStream.ToArray();
-                    CurrentImageBytes = bytes;
+                    CurrentImageBytes = memoryStream.ToArray();
                     // Invoke is synchronous, so the capture thread waits until the UI thread has
                     // decoded the JPEG. OnLoad caching reads the whole stream before it is
                     // disposed.
@@ -842,9 +841,9 @@ namespace Talvomex.Views
             if (addLogoImage.FilePath != string.Empty)
             {
                 string newFilePath = this.logoDataDirectory + "\\" + addLogoImage.SafeFileName;
-                foreach (LocalImage downImage in LogoImages)
+                foreach (LocalImage image in LogoImages)
                 {
-                    if (downImage.FilePath == newFilePath)
+                    if (image.FilePath == newFilePath)
                         return;
                 }
 
@@ -863,15 +862,15 @@ namespace Talvomex.Views
                     XmlElement element = doc.CreateElement("Images");
                     doc.AppendChild(element);
                 }
-                XmlNode channelNode = root.SelectSingleNode("LogoImages");
-                if (channelNode == null)
+                XmlNode logoNode = root.SelectSingleNode("LogoImages");
+                if (logoNode == null)
                 {
                     XmlElement element = doc.CreateElement("LogoImages");
                     root.AppendChild(element);
                 }
                 XmlElement newXmlElement = doc.CreateElement("Logo");
                 newXmlElement.InnerText = newFilePath;
-                channelNode.AppendChild(newXmlElement);
+                logoNode.AppendChild(newXmlElement);
 
                 doc.Save(this.xmlFilePath);
             }
@@ -906,20 +905,20 @@ namespace Talvomex.Views
                     XmlElement element = doc.CreateElement("Images");
                     doc.AppendChild(element);
                 }
-                XmlNode channelNode = root.SelectSingleNode("LogoImages");
-                if (channelNode == null)
+                XmlNode logoNode = root.SelectSingleNode("LogoImages");
+                if (logoNode == null)
                 {
                     XmlElement element = doc.CreateElement("LogoImages");
                     doc.AppendChild(element);
                 }
 
-                foreach (XmlNode xmlNode in channelNode)
+                foreach (XmlNode xmlNode in logoNode)
                 {
 
                     XmlElement xmlElement = (XmlElement)xmlNode;
                     if (xmlElement.InnerText == selectedImage.FilePath)
                     {
-                        channelNode.RemoveChild(xmlElement);
+                        logoNode.RemoveChild(xmlElement);
                     }
                 }
                 doc.Save(this.xmlFilePath);
@@ -933,9 +932,9 @@ namespace Talvomex.Views
             if (addChannelImage.FilePath != string.Empty)
             {
                 string newFilePath = this.channelDataDirectory + "\\" + addChannelImage.SafeFileName;
-                foreach (LocalImage downImage in ChannelImages)
+                foreach (LocalImage image in ChannelImages)
                 {
-                    if (downImage.FilePath == newFilePath)
+                    if (image.FilePath == newFilePath)
                         return;
                 }
 

@@ -111,7 +111,7 @@ namespace Talvomex.Views
                 {
                     if (shellViewModel.TopbarWindow.IsHDBroadcast)
                     {
-                        MessageBoxResult result = MessageBoxEx.Show(Application.Current.MainWindow,
+                        MessageBoxEx.Show(Application.Current.MainWindow,
                                             "正在超清直播直播中，不能切换到普通视频直播状态。",
                                             "华远", MessageBoxButton.OK,
                                             MessageBoxImage.Asterisk, MessageBoxResult.OK);
@@ -233,7 +233,7 @@ namespace Talvomex.Views
                 {
                     if (!shellViewModel.TopbarWindow.IsHDBroadcast)
                     {
-                        MessageBoxResult result = MessageBoxEx.Show(Application.Current.MainWindow,
+                        MessageBoxEx.Show(Application.Current.MainWindow,
                                             "正在普通视频直播中，不能切换到超清直播状态。",
                                             "华远", MessageBoxButton.OK,
                                             MessageBoxImage.Asterisk, MessageBoxResult.OK);

@@ -32,7 +32,7 @@ namespace Talvomex.Views
         /// Backing delegate for CloseWindowHandler; the add and remove accessors only combine into
         /// it.
         /// </summary>
-        private EventHandler db;  
+        private EventHandler closeWindowHandler;  
 
         public ShellViewModel HomeViewModel
         {
@@ -44,15 +44,15 @@ namespace Talvomex.Views
 
         public event EventHandler CloseWindowHandler
         {
-            add { db += value; }
-            remove { db -= value; }
+            add { closeWindowHandler += value; }
+            remove { closeWindowHandler -= value; }
         }
 
         protected virtual void OnCloseWindowHandler()
         {
             // Copied to a local so an unsubscribe between the null check and the call cannot leave
             // a null delegate.
-            EventHandler handler = db;
+            EventHandler handler = closeWindowHandler;
             if (handler != null)
             {
                 handler(this, EventArgs.Empty);
@@ -209,8 +209,7 @@ namespace Talvomex.Views
         /// </summary>
         private void LeftSideMenu_OnLoaded(object sender, RoutedEventArgs e)
         {
-            ShellViewModel shellViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
-            HomeViewModel = shellViewModel;
+            HomeViewModel = Application.Current.MainWindow.DataContext as ShellViewModel;
             // Only the Shell's own menu loads the entered room, not the one in NavigationMenuWindow.
             if (Window.GetWindow(this) is Shell)
             {

@@ -39,16 +39,16 @@ namespace Talvomex.Views
                 if (setup.Item2 != null && setup.Item2.ToLower() == "true")
                 {
                     AutoLoginCheckBox.IsChecked = true;
-                    // Fires once after 2500 ms (period -1 means no repeat); typing, clicking login
-                    // or unloading disposes it first.
-                    timer = new Timer(StartLogin, null, 2500, -1);
+                    // Fires once after 2500 ms (an infinite period means no repeat); typing,
+                    // clicking login or unloading disposes it first.
+                    timer = new Timer(StartLogin, null, 2500, Timeout.Infinite);
                 }
                 AccountTextBox.Focus();
                 GlobalInit.GetServers();
             }
-            catch (Exception p)
+            catch (Exception ex)
             {
-                Log4Net.GetInstance.Logger.Error(p.Message);
+                Log4Net.GetInstance.Logger.Error(ex.Message);
             }
         }
         public bool AutoLogin { get; set; }

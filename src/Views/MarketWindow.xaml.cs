@@ -76,34 +76,34 @@ namespace Talvomex.Views
             stockMarketViewModel.View = StockMarket;
         }
 
-        private string StockName { get; set; }
+        private string StockCode { get; set; }
 
         private KLinePeriod KLinePeriod { get; set; }
 
         /// <summary>
         /// An empty code or zero period keeps the previous value. With nothing set yet, it falls
-        /// back to the default kind code and period 6. For example, a period-only change with an
+        /// back to the default kind code and DayK. For example, a period-only change with an
         /// empty code redraws the current instrument. Always requests 500 bars ending now.
         /// </summary>
         private void OnNoticeStock(object sender, GenericEventArgs<string, KLinePeriod> e)
         {
             if (string.IsNullOrEmpty(e.Data1))
             {
-                if (string.IsNullOrEmpty(StockName))
+                if (string.IsNullOrEmpty(StockCode))
                 {
-                    StockName = StockKindInfo.GetDefaultKindCode();
+                    StockCode = StockKindInfo.GetDefaultKindCode();
                 }
             }
             else
             {
-                StockName = e.Data1;
+                StockCode = e.Data1;
             }
 
             if (e.Data2 == (KLinePeriod)0)
             {
                 if (KLinePeriod == (KLinePeriod)0)
                 {
-                    KLinePeriod = (KLinePeriod)6;
+                    KLinePeriod = KLinePeriod.DayK;
                 }
             }
             else
@@ -111,7 +111,7 @@ namespace Talvomex.Views
                 KLinePeriod = e.Data2;
             }
 
-            RequestData.GetInstance.RequestKLine(KLinePeriod, StockName,
+            RequestData.GetInstance.RequestKLine(KLinePeriod, StockCode,
                 DateTime.Now, 500);
         }
 

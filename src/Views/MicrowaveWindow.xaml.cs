@@ -165,16 +165,12 @@ namespace Talvomex.Views
             {
                 return;
             }
-            var txt = microBroadcast.Title;
-            var desc = microBroadcast.Title;
-            var url = microBroadcast.VideoPath;
-            var pic = microBroadcast.ImgPath;
             var shareWindow = new ShareWindow
             {
-                Txt = txt,
-                Desc = desc,
-                Url = url,
-                Pic = pic
+                Txt = microBroadcast.Title,
+                Desc = microBroadcast.Title,
+                Url = microBroadcast.VideoPath,
+                Pic = microBroadcast.ImgPath
             };
 
             var window = Window.GetWindow(this);
@@ -300,17 +296,17 @@ namespace Talvomex.Views
             List<MicroBroadcast> listItem = e.Data;
             if (listItem != null)
             {
-                foreach (MicroBroadcast item2 in listItem)
+                foreach (MicroBroadcast received in listItem)
                 {
                     // Each item is copied into a new object before it is handed to the UI thread.
                     MicroBroadcast item = new MicroBroadcast
                     {
-                        Id = item2.Id,
-                        AnalystId = item2.AnalystId,
-                        Title = item2.Title,
-                        ImgPath = item2.ImgPath,
-                        VideoPath = item2.VideoPath,
-                        AddTime = item2.AddTime
+                        Id = received.Id,
+                        AnalystId = received.AnalystId,
+                        Title = received.Title,
+                        ImgPath = received.ImgPath,
+                        VideoPath = received.VideoPath,
+                        AddTime = received.AddTime
                     };
                     // One BeginInvoke per item, so items are added on the UI thread in list order.
                     this.Dispatcher.BeginInvoke(new Action(() =>

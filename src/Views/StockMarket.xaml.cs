@@ -168,7 +168,6 @@ namespace Talvomex.Views
                 if (shellViewModel != null && stockData != null)
                 {
                     shellViewModel.LoadingView(ViewType.MarketWindow, stockData.Code);
-                    var home = Application.Current.MainWindow as Shell;
                 }
             }
         }

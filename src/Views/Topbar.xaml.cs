@@ -444,10 +444,10 @@ namespace Talvomex.Views
         {
             // Copying the delegate to a local first means a handler removed between the null check
             // and the call cannot cause a null call.
-            var topbar = this.HideStockListViewHandler;
-            if (topbar != null)
+            var handler = this.HideStockListViewHandler;
+            if (handler != null)
             {
-                topbar(this, EventArgs.Empty);
+                handler(this, EventArgs.Empty);
             }
         }
 
