@@ -1,7 +1,7 @@
 // Stand-in for the native H.264 RTMP publishing module of the HD room. It keeps the publish URL
 // and video parameters and answers success (1) while a stream is published.
 using System;
-using System.Collections.Concurrent;
+using System.Collections.Generic;
 using Talvomex.Views;
 
 namespace Talvomex.Modules.Boardcast
@@ -19,7 +19,7 @@ namespace Talvomex.Modules.Boardcast
         /// <summary>
         /// Frames and audio waiting for the HD room's sender thread; filled, drained and cleared under GlobalData.RtmpLocker.
         /// </summary>
-        public static PacketQueue PacketsQueue { get; } = new PacketQueue();
+        public static Queue<WaitingForSentPacket> PacketsQueue { get; } = new Queue<WaitingForSentPacket>();
 
         public static int RTMP_CreatePublish(string url)
         {
@@ -48,42 +48,6 @@ namespace Talvomex.Modules.Boardcast
         {
             publishUrl = null;
             return 1;
-        }
-    }
-
-    /// <summary>
-    /// A queue safe for the threads that fill, drain and clear it at once.
-    /// </summary>
-    public class PacketQueue
-    {
-        private readonly ConcurrentQueue<WaitingForSentPacket> queue = new ConcurrentQueue<WaitingForSentPacket>();
-
-        public int Count
-        {
-            get { return queue.Count; }
-        }
-
-        public void Enqueue(WaitingForSentPacket packet)
-        {
-            queue.Enqueue(packet);
-        }
-
-        public WaitingForSentPacket Dequeue()
-        {
-            WaitingForSentPacket packet;
-            if (!queue.TryDequeue(out packet))
-            {
-                throw new InvalidOperationException("The queue is empty.");
-            }
-            return packet;
-        }
-
-        public void Clear()
-        {
-            WaitingForSentPacket packet;
-            while (queue.TryDequeue(out packet))
-            {
-            }
         }
     }
 }
