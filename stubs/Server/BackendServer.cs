@@ -499,7 +499,7 @@ namespace Talvomex.Server
         private List<object> Quotes()
         {
             var now = MarketFeed.MinuteOf(DateTime.UtcNow);
-            var dayStart = now / 1440 * 1440;
+            var dayStart = now / MarketFeed.DayMinutes * MarketFeed.DayMinutes;
             var quotes = new List<object>();
             foreach (var market in seed.Markets)
             {
@@ -509,7 +509,7 @@ namespace Talvomex.Server
                     quotes.Add(new
                     {
                         stock.Code, stock.Name, MarketType = market.MarketId, TheLastPrice = Math.Round(today.Last().Close, 2),
-                        OpeningPrice = Math.Round(today[0].Open, 2), ClosedPrice = Math.Round(feed.DayClose(stock.Code, dayStart / 1440 - 1), 2),
+                        OpeningPrice = Math.Round(today[0].Open, 2), ClosedPrice = Math.Round(feed.DayClose(stock.Code, dayStart / MarketFeed.DayMinutes - 1), 2),
                         MaxPrice = Math.Round(today.Max(x => x.High), 2), MinPrice = Math.Round(today.Min(x => x.Low), 2), ChangeTime = DateTime.Now
                     });
                 }

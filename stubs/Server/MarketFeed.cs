@@ -7,7 +7,7 @@ namespace Talvomex.Server
         // Minute 0 of every walk (a Monday, so weeks start on Mondays).
         public static readonly DateTime Origin = new DateTime(2024, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
-        private const int DayMinutes = 1440;
+        public const int DayMinutes = 1440;
         private readonly Dictionary<string, List<double>> dayCloses = new Dictionary<string, List<double>>();
         private readonly Dictionary<string, double> startPrices = new Dictionary<string, double>();
         private readonly object gate = new object();
