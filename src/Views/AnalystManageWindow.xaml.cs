@@ -161,7 +161,6 @@ namespace Talvomex.Views
                 }
                 catch (AggregateException aggregateException)
                 {
-                    // Unlike the load path, a failed search reports Error to the waiting window.
                     WaitWindowOptionHandler.GetInstance.OnOptionStatusHandler(new GenericEventArgs<WaitingStatus, string>(WaitingStatus.Error, ""));
                     foreach (var exception in aggregateException.InnerExceptions)
                     {
